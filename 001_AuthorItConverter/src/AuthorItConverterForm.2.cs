@@ -422,10 +422,10 @@ namespace AuthorItConverter
                             // its topics stay in their authoring folder. All other styles use the
                             // authoring folder.
                             string folderPath = PathOption.HasFlag(PathGenerationOptions.FlatStyle) ? (snippet? snippets : root) : PathOption.HasFlag(PathGenerationOptions.CondensedStyle) && snippet? snippets : GetFolder(names.First());
-                            // Parts are joined with a backslash rather than Path.Combine, so a
+                            // Parts are joined with the separator rather than Path.Combine, so a
                             // rooted folderPath does not discard anything.
-                            string path = string.Join("\\", folderPath, regularFileName);
-                            string alternatePath = string.Join("\\", folderPath, strippedFileName);
+                            string path = string.Join(Path.DirectorySeparatorChar.ToString(), folderPath, regularFileName);
+                            string alternatePath = string.Join(Path.DirectorySeparatorChar.ToString(), folderPath, strippedFileName);
 
                             lock (mOutputPaths)
                             {

@@ -367,6 +367,10 @@ namespace AuthorItConverter {
     }
 
     protected override void OnShown(EventArgs e) {
+      // In command mode the form hides itself, which starts the conversion.
+      if (mCommandConfig != null) {
+        Visible = false;
+      }
     }
 
     private void OnConvertClick(Object sender, EventArgs e) {
@@ -542,6 +546,9 @@ namespace AuthorItConverter {
         }
         lock (mLogFile) {
           mLogFile.WriteLine(String.Format("{0} : {1}", DateTime.Now.ToString("M-d-y hh:mm:ss"), formatted));
+        }
+        if (mCommandConfig != null && mCommandConfig.Verbosity.HasFlag(Verbosity.Log)) {
+          Console.WriteLine(formatted);
         }
         Invoke(new Action(() => {
           mMessagesList.Items.Add(formatted);

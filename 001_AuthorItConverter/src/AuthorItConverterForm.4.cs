@@ -157,7 +157,7 @@ namespace AuthorItConverter
                 string[] booleans = Values(realized, string.Format("//ait:{0}",platform[0]));
                 string[] ids = Values(realized, string.Format("//ait:Object/ait:ID"));
                 string outloc = mOutputPaths[ids.First()];
-                string[] tokens = outloc.Split(new string[] {"\\"}, StringSplitOptions.RemoveEmptyEntries);
+                string[] tokens = outloc.Split(new string[] {Path.DirectorySeparatorChar.ToString()}, StringSplitOptions.RemoveEmptyEntries);
                 // Keeps only the file name of the output path, without its extension. For example,
                 // "...\Targets\Guide.fltar" becomes "Guide". Note that Replace removes every
                 // occurrence of the extension text, not just the trailing one.
@@ -224,7 +224,7 @@ namespace AuthorItConverter
                         {
                             tw.Write("<?xml version=\"1.0\" encoding=\"utf-8\"?>" + Environment.NewLine +
                                 "<CatapultUser" + Environment.NewLine +
-                                string.Format("PrimaryTarget=\"{0}\"/>", string.Join("/", new string[] { string.Empty, "Project", "Targets", output.Substring(output.LastIndexOf(@"\") + 1) })));
+                                string.Format("PrimaryTarget=\"{0}\"/>", string.Join("/", new string[] { string.Empty, "Project", "Targets", output.Substring(output.LastIndexOf(Path.DirectorySeparatorChar) + 1) })));
                         }
                     }
                 }
@@ -361,7 +361,7 @@ namespace AuthorItConverter
             if (!pristine)
             {
                 string outloc = mOutputPaths.ContainsKey(id) ? mOutputPaths[id] : string.Empty;
-                string[] tokens = outloc.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
+                string[] tokens = outloc.Split(new string[] { Path.DirectorySeparatorChar.ToString() }, StringSplitOptions.RemoveEmptyEntries);
 
                 if (tokens.Length > 0)
                 {

@@ -45,7 +45,7 @@ namespace AuthorItConverter
                     if (string.IsNullOrEmpty(mRootFolderText.Text))
                         mRootFolderText.Text = project;
                     else
-                        mRootFolderText.Text = Path.Combine(mRootFolderText.Text.Substring(0,mRootFolderText.Text.LastIndexOf('\\')), Path.GetFileNameWithoutExtension(AuthorItFile));
+                        mRootFolderText.Text = Path.Combine(mRootFolderText.Text.Substring(0,mRootFolderText.Text.LastIndexOf(Path.DirectorySeparatorChar)), Path.GetFileNameWithoutExtension(AuthorItFile));
                 }
                 mTargetOverrideCombo.Items.Clear();
             }));
@@ -325,7 +325,7 @@ namespace AuthorItConverter
             var invalidChars = new List<char>(Path.GetInvalidFileNameChars());
             foreach (var c in invalidChars)
             {
-                if (c != '\\' )
+                if (c != '\\' && c != Path.DirectorySeparatorChar)
                 {
                     // A colon is kept only when it is the single drive separator at index 1, as in
                     // "C:\x". Any other colon is removed.

@@ -253,7 +253,18 @@ namespace AuthorItConverter {
 		/// "png".
 		/// </summary>
 		private String GetImageExtension(System.Drawing.Imaging.ImageFormat fmt) { return System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders().FirstOrDefault(x=>x.FormatID==fmt.Guid).FilenameExtension.Substring(2).ToLower(); }
+		/// <summary>
+		/// In command mode with Progress verbosity, shows the phase and the next spinner mark on one
+		/// console line; a new phase starts a new line.
+		/// </summary>
 		void Tick(String phase) {
+			if(mCommandConfig==null || !mCommandConfig.Verbosity.HasFlag(Verbosity.Progress)) return;
+			if(mConsoleLastPhase!=phase) {
+				if(mConsoleLastPhase.Length>0) Console.WriteLine();
+				mConsoleLastPhase=phase;
+			}
+			mConsoleProcessingStep=(mConsoleProcessingStep+1)%mConsoleProcessingSignifiers.Length;
+			Console.Write("\r{0} {1}",phase,mConsoleProcessingSignifiers[mConsoleProcessingStep]);
 		}
 		/// <summary>
 		/// Null or empty input is returned unchanged. Otherwise every character invalid in a file

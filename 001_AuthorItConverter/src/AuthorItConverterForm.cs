@@ -70,27 +70,6 @@ namespace AuthorItConverter
         private CommandConfig mCommandConfig = null;
         private bool mHasEmittedKeywords = false;
 
-        private System.ComponentModel.IContainer components;
-        private TextBox mAuthorItFileText;
-        private Label mAuthorItFileLabel;
-        private Button mAuthorItFileButton;
-        private Label mRootFolderLabel;
-        private TextBox mRootFolderText;
-        private Button mProjectButton;
-        private Button mConvertButton;
-        private ListBox mMessagesList;
-        private GroupBox mMessagesGroup;
-        private ProgressBar mProgressBar;
-        private Button mCancelButton;
-        private Button mPauseButton;
-        private Panel mStatusDropdown;
-        private Panel mControlPanel;
-        private TableLayoutPanel mGlobalTablePanel;
-        private ComboBox mPathOptionCombo;
-        private Label mPathGenLabel;
-        private ToolTip mContentPathOptionTip;
-        private ComboBox mTargetOverrideCombo;
-        private Label mTargetOverrideLabel;
         #endregion
 
         #region Interface
@@ -214,9 +193,8 @@ namespace AuthorItConverter
         private void OnDoWork(object sender, DoWorkEventArgs e)
         {
             Invoke(new System.Action(()=> { mConvertButton.Enabled = false; mPauseButton.Enabled = true; }));
-            // The export's file name is taken after the last backslash, so only Windows-style
-            // separators split it.
-            string[] parts = mAuthorItFileText.Text.Split(new string[]{ "\\" }, StringSplitOptions.RemoveEmptyEntries);
+            // The export's file name is taken after the last directory separator.
+            string[] parts = mAuthorItFileText.Text.Split(new string[]{ Path.DirectorySeparatorChar.ToString() }, StringSplitOptions.RemoveEmptyEntries);
             string outputFile = Path.Combine(new string[]{ mRootFolderText.Text, parts[parts.Length - 1] });
             if (outputFile.EndsWith(".xml"))
             {
@@ -347,7 +325,7 @@ namespace AuthorItConverter
                 // never block on a dialog.
                 if(mCommandConfig == null && MessageBox.Show(this, "Processing completed, would you like to open the project folder?", "Complete", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
                 {
-                    Process.Start(RootFolder);
+                    System.Diagnostics.Process.Start(RootFolder);
                 }
             }));
             

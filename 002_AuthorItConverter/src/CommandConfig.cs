@@ -9,12 +9,13 @@ namespace AuthorItConverter
     public class CommandConfig
     {
         /// <summary>
-        /// Only absolute drive-letter or UNC paths match; a relative input path leaves InputFile
-        /// empty and Parse falls back to showing usage.
+        /// Only absolute drive-letter, UNC or "/"-rooted paths match; a relative input path leaves
+        /// InputFile empty and Parse falls back to showing usage. A "/"-rooted folder name may hold
+        /// spaces but not end in one, so a following switch is not taken into the path.
         /// </summary>
-        protected static Regex InputRegex { get; } = new Regex(@"(?<InputPathSequence>(?<InputOption>[/-][Ii]nput)[\s]+(?<InputFile>(?:[a-zA-Z]\:|\\\\[\w\.\- ]+\\[\w\- .$]+)\\(?:[\w\- ]+\\)*\w([\w.\- ])+))");
+        protected static Regex InputRegex { get; } = new Regex(@"(?<InputPathSequence>(?<InputOption>[/-][Ii]nput)[\s]+(?<InputFile>(?:(?:[a-zA-Z]\:|\\\\[\w\.\- ]+\\[\w\- .$]+)\\(?:[\w\- ]+\\)*|/(?:[\w.\-]+(?: +[\w.\-]+)*/)*)\w([\w.\- ])+))");
 
-        protected static Regex OutputRegex { get; } = new Regex(@"(?<OutputPathSequence>(?<OutputOption>[/-][Oo]utput)[\s]+(?<OutputFolder>(?:[a-zA-Z]\:|\\\\[\w\.\- ]+\\[\w\- .$]+)\\(?:[\w\- ]+\\)*\w([\w.\- ])+))");
+        protected static Regex OutputRegex { get; } = new Regex(@"(?<OutputPathSequence>(?<OutputOption>[/-][Oo]utput)[\s]+(?<OutputFolder>(?:(?:[a-zA-Z]\:|\\\\[\w\.\- ]+\\[\w\- .$]+)\\(?:[\w\- ]+\\)*|/(?:[\w.\-]+(?: +[\w.\-]+)*/)*)\w([\w.\- ])+))");
 
         /// <summary>
         /// A single character after "Option" is allowed between the switch and its flag, so
