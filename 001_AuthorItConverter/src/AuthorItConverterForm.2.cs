@@ -96,17 +96,14 @@ namespace AuthorItConverter
                     string[] id = Values(book, "ait:Object/ait:ID");
 
                     if(!IsTemplate(book)) {
-                        // && binds tighter than ||. The first test applies only while no target is
-                        // set yet, but a book with no localization ID and with content nodes takes
-                        // the target even after one is set.
-                        if (mTargetBook == -1 && IsTargetLocID(book) || (!HasLocID(book) && HasContentNodes(book)))
+                        // Only while no target is set yet: the first book of the target locale, or
+                        // one with no localization ID and with content nodes, takes the target.
+                        if (mTargetBook == -1 && (IsTargetLocID(book) || (!HasLocID(book) && HasContentNodes(book))))
                         {
                             mTargetBook = int.Parse(id.First());
                         }
                     }
 
-                    // This check comes after the target assignment, so a book outside the relevant
-                    // set can still become the target even though it gets no output path.
                     if (!IsRelevantBook(id.First()))
                     {
                         Increment();

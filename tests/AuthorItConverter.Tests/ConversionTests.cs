@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace AuthorItConverter.Tests
+{
+    public class ConversionTests : IClassFixture<Converted>
+    {
+        readonly Converted converted;
+
+        public ConversionTests(Converted converted)
+        {
+            this.converted = converted;
+        }
+
+        [Fact]
+        public void ConvertsTheExportIntoAProject()
+        {
+            var (folder, code, output) = converted.Run();
+            Assert.Equal(255, code);
+            Assert.Contains("<CatapultProject", Converted.Read(folder, "Guide.flprj"));
+            string css = Converted.Read(folder, "Content", "Resources", "Stylesheets", "authorit.css");
+            Assert.Contains(".bodytext{", css);
+            Assert.Contains("font-size : 10pt;", css);
+            Assert.Contains(".listbullet{", css);
+            Assert.Contains("<CatapultSkin", Converted.Read(folder, "Project", "Skins", "Default.flskn"));
+            Assert.Contains("<CatapultSkin", Converted.Read(folder, "Project", "Skins", "HTML5.flskn"));
+            Assert.True(File.Exists(Path.Combine(folder, "Project", "Advanced", "HelpContextInfo.h")));
+            Assert.Contains("<CatapultAliasFile", Converted.Read(folder, "Project", "Advanced", "HelpContextInfo.flali"));
+            Assert.Contains("Info : Generating styles...", Converted.Read(folder, "AuthorItConverter.log"));
+            // The default verbosity is All: the phases with their marks and the log lines.
+            Assert.Contains("\rIdentifying topics ", output);
+            Assert.Contains("Info : Generating styles...", output);
+        }
+
+        [Fact]
+        public void FlatPutsTopicsInContentAndSnippetsInTheirFolder()
+        {
+            var (folder, _, output) = converted.Run("/Option Flat /Verbosity Progress");
+            Assert.True(File.Exists(Path.Combine(folder, "Content", "Welcome.htm")));
+            Assert.True(File.Exists(Path.Combine(folder, "Content", "Getting Started.htm")));
+            Assert.True(File.Exists(Path.Combine(folder, "Content", "Resources", "Snippets", "Shared Note.flsnp")));
+            Assert.True(File.Exists(Path.Combine(folder, "Content", "Resources", "Images", "logo.png")));
+            Assert.False(Directory.Exists(Path.Combine(folder, "Content", "Guide")));
+            Assert.Matches(@"\rIdentifying folders [/\-\\|]", output);
+            Assert.DoesNotContain("Info :", output);
+        }
+
+        [Fact]
+        public void AuthorItAndCondensedFollowTheExportFolders()
+        {
+            string folder = converted.Run().Folder;
+            Assert.True(File.Exists(Path.Combine(folder, "Content", "Guide", "Basics", "Welcome.htm")));
+            Assert.True(File.Exists(Path.Combine(folder, "Content", "Guide", "Shared", "Shared Note.flsnp")));
+            Assert.True(File.Exists(Path.Combine(folder, "Content", "Guide", "Images", "logo.png")));
+            // Condensed gathers snippets and images, and drops folders that hold no topic.
+            folder = converted.Run("/Option Condensed /Verbosity Minimal").Folder;
+            Assert.True(File.Exists(Path.Combine(folder, "Content", "Guide", "Basics", "Welcome.htm")));
+            Assert.True(File.Exists(Path.Combine(folder, "Content", "Resources", "Snippets", "Shared Note.flsnp")));
+            Assert.True(File.Exists(Path.Combine(folder, "Content", "Resources", "Images", "logo.png")));
+            Assert.False(Directory.Exists(Path.Combine(folder, "Content", "Guide", "Shared")));
+        }
+
+        [Fact]
+        public void BookPicksTheConvertedBook()
+        {
+            var (folder, _, output) = converted.Run("/Book Admin Guide /Verbosity Log");
+            Assert.True(File.Exists(Path.Combine(folder, "Content", "Guide", "Basics", "Administration.htm")));
+            Assert.False(File.Exists(Path.Combine(folder, "Content", "Guide", "Basics", "Welcome.htm")));
+            Assert.Contains("Info : Adding book '101' to relevant list.", output);
+            Assert.DoesNotContain("\r", output);
+            folder = converted.Run("/Book 100 /Verbosity Minimal").Folder;
+            Assert.True(File.Exists(Path.Combine(folder, "Content", "Guide", "Basics", "Welcome.htm")));
+            Assert.False(File.Exists(Path.Combine(folder, "Content", "Guide", "Basics", "Administration.htm")));
+        }
+
+        [Fact]
+        public void DefaultFolderAndAnExistingOneAskedAbout()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "aic-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                string export = Path.Combine(dir, "Guide.xml");
+                File.Copy(Converted.Export, export);
+                var (code, output) = ConsoleRun.Run($"/Input \"{export}\" /Verbosity Minimal");
+                Assert.Equal(255, code);
+                Assert.True(File.Exists(Path.Combine(dir, "Guide", "Guide.flprj")));
+                Assert.DoesNotContain("Info :", output);
+                Assert.DoesNotContain("\r", output);
+
+                string marker = Path.Combine(dir, "Guide", "keep.txt");
+                File.WriteAllText(marker, "kept");
+                (code, output) = ConsoleRun.Run($"/Input \"{export}\"", "no\n");
+                Assert.Equal(0, code);
+                Assert.Contains("do you want to clean it", output);
+                Assert.True(File.Exists(marker));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}

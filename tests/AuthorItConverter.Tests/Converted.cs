@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+
+namespace AuthorItConverter.Tests
+{
+    /// <summary>
+    /// Converts the test export once per set of arguments, through the built console program.
+    /// </summary>
+    public class Converted : IDisposable
+    {
+        public static string Export { get; } = Path.Combine(ConsoleRun.Repo, "tests", "data", "Guide.xml");
+
+        readonly string root = Path.Combine(Path.GetTempPath(), "aic-" + Guid.NewGuid().ToString("N"));
+        readonly ConcurrentDictionary<string, Lazy<(string Folder, int Code, string Output)>> runs =
+            new ConcurrentDictionary<string, Lazy<(string, int, string)>>();
+
+        /// <summary>Runs the conversion into a folder of its own, or gives back the earlier run.</summary>
+        public (string Folder, int Code, string Output) Run(string options = "")
+        {
+            return runs.GetOrAdd(options, key => new Lazy<(string, int, string)>(() =>
+            {
+                string folder = Path.Combine(root, runs.Count.ToString());
+                var (code, output) = ConsoleRun.Run($"/Input \"{Export}\" /Output \"{folder}\" /Clean {key}");
+                return (folder, code, output);
+            })).Value;
+        }
+
+        public static string Read(string folder, params string[] parts)
+        {
+            return File.ReadAllText(Path.Combine(folder, Path.Combine(parts)));
+        }
+
+        public void Dispose()
+        {
+            if (Directory.Exists(root))
+            {
+                Directory.Delete(root, true);
+            }
+        }
+    }
+}
