@@ -332,13 +332,13 @@ namespace AuthorItConverter
 						if (mCurrentList.ContainsKey(Thread.CurrentThread.ManagedThreadId) && mCurrentList[Thread.CurrentThread.ManagedThreadId] != null)
 						{
 							// Walks the buffered items from last to first, so styleName ends up as
-							// the earliest list style in the buffer.
+							// the id of the earliest list style in the buffer.
 							foreach (var node in mCurrentList[Thread.CurrentThread.ManagedThreadId].Elements().Reverse())
 							{
 								string attribValue = node.Attribute("id").Value;
 								if (IsList(attribValue))
 								{
-									styleName = GetStyleName(attribValue);
+									styleName = attribValue;
 								}
 							}
 						}

@@ -269,11 +269,6 @@ namespace AuthorItConverter
             string internalProjectFile = Internal("Project", "xslt");
             Transform(internalProjectFile, AuthorItFile, outputFile, null, System.Xml.ConformanceLevel.Document);
 
-            // Misc tasks
-            GenerateTopicBasedGlossary();
-            GenerateHelpContextInfo();
-            GenerateSkins();
-
             // This waits for helper threads to finish. The 1000-attempt budget resets each time
             // the count drops, so a stage with no progress gets up to 1000 × 100 ms = 100 s before
             // the remaining threads are aborted.
@@ -299,6 +294,11 @@ namespace AuthorItConverter
                         t.Abort();
                 }
             }
+            // Misc tasks, once the topic threads have gathered glossary terms and help contexts.
+            GenerateTopicBasedGlossary();
+            GenerateHelpContextInfo();
+            GenerateSkins();
+
             // A null Tag on the message list is taken to mean no errors were logged. In that case
             // the status panel is hidden and the form shrinks to end 15 px below the Cancel
             // button.

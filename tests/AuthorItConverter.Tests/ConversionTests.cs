@@ -5,7 +5,8 @@ using Xunit;
 
 namespace AuthorItConverter.Tests
 {
-    public class ConversionTests : IClassFixture<Converted>
+    [Collection("Converted")]
+    public class ConversionTests
     {
         readonly Converted converted;
 

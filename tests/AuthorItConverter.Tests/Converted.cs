@@ -1,9 +1,15 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using Xunit;
 
 namespace AuthorItConverter.Tests
 {
+    [CollectionDefinition("Converted")]
+    public class ConvertedCollection : ICollectionFixture<Converted>
+    {
+    }
+
     /// <summary>
     /// Converts the test export once per set of arguments, through the built console program.
     /// </summary>

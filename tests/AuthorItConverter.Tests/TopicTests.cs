@@ -1,0 +1,127 @@
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Xunit;
+
+namespace AuthorItConverter.Tests
+{
+    [Collection("Converted")]
+    public class TopicTests
+    {
+        static readonly XNamespace MadCap = "http://www.madcapsoftware.com/Schemas/MadCap.xsd";
+        readonly string folder;
+
+        public TopicTests(Converted converted)
+        {
+            folder = converted.Run().Folder;
+        }
+
+        XElement Body(params string[] path)
+        {
+            return XDocument.Load(Path.Combine(folder, "Content", "Guide", Path.Combine(path))).Root.Element("body");
+        }
+
+        [Fact]
+        public void TopicHasHeadStylesheetHeadingAndStyledText()
+        {
+            var html = XDocument.Load(Path.Combine(folder, "Content", "Guide", "Basics", "Welcome.htm")).Root;
+            Assert.Equal("html", html.Name);
+            Assert.Equal(MadCap.NamespaceName, html.GetNamespaceOfPrefix("MadCap")?.NamespaceName);
+            Assert.Equal("Welcome", html.Element("head").Element("title").Value);
+            Assert.Equal("../../Resources/Stylesheets/authorit.css", html.Element("head").Element("link").Attribute("href").Value);
+            Assert.True(File.Exists(Path.Combine(folder, "Content", "Resources", "Stylesheets", "authorit.css")));
+            var body = html.Element("body");
+            Assert.Equal("Welcome", body.Elements().First().Value);
+            Assert.Equal("h1", body.Elements().First().Name);
+            Assert.Equal("bodytext", body.Element("p").Attribute("class").Value);
+        }
+
+        [Fact]
+        public void SnippetHoldsOnlyItsText()
+        {
+            var html = XDocument.Load(Path.Combine(folder, "Content", "Guide", "Shared", "Shared Note.flsnp")).Root;
+            Assert.Null(html.Element("head").Element("title"));
+            Assert.Equal(new[] { "This note is shared." }, html.Element("body").DescendantNodes().OfType<XText>().Select(t => t.Value));
+        }
+
+        [Fact]
+        public void ListsContinueAndNestByStyle()
+        {
+            var body = Body("Basics", "Getting Started.htm");
+            var numbered = body.Element("ol");
+            Assert.Equal(new[] { "Open the box.", "Plug it in." }, numbered.Elements("li").Select(li => li.Value));
+            Assert.Equal("listnumber", numbered.Element("li").Attribute("class").Value);
+            var bullets = body.Element("ul");
+            Assert.Equal("Parts", bullets.Element("li").Element("p").Value);
+            Assert.Equal("Screws", bullets.Element("li").Element("ul").Element("li").Value);
+            Assert.Equal(new[] { "First item", "Second item" }, Body("Basics", "Welcome.htm").Element("ul").Elements("li").Select(li => li.Value));
+        }
+
+        [Fact]
+        public void SnippetReferenceIsABlockAloneAndInlineInText()
+        {
+            var block = Body("Basics", "Welcome.htm").Element(MadCap + "snippetBlock");
+            Assert.Equal("../Shared/Shared Note.flsnp", block.Attribute("src").Value);
+            var inline = Body("Basics", "Getting Started.htm").Descendants(MadCap + "snippetText").Single();
+            Assert.Equal("p", inline.Parent.Name);
+            Assert.Equal("../Shared/Shared Note.flsnp", inline.Attribute("src").Value);
+        }
+
+        [Fact]
+        public void LinksAndPicturesResolve()
+        {
+            var body = Body("Basics", "Welcome.htm");
+            var links = body.Descendants("a").ToDictionary(a => a.Value, a => a.Attribute("href").Value);
+            Assert.Equal("Getting Started.htm", links["the basics"]);
+            Assert.Equal("https://example.com/", links["our site"]);
+            var img = body.Descendants("img").Single();
+            Assert.Equal("../Images/logo.png", img.Attribute("src").Value);
+            Assert.Equal("12", img.Attribute("width").Value);
+            Assert.Equal("8", img.Attribute("height").Value);
+            var png = File.ReadAllBytes(Path.Combine(folder, "Content", "Guide", "Images", "logo.png"));
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4));
+            // A link with no target links back to its own topic.
+            Assert.Equal("", Body("Basics", "Getting Started.htm").Descendants("a").Single().Attribute("href").Value);
+        }
+
+        [Fact]
+        public void VariablesBecomeElementsAndTheTitleTakesTheFirstValue()
+        {
+            var html = XDocument.Load(Path.Combine(folder, "Content", "Guide", "<ProductName> Guide.htm")).Root;
+            Assert.Equal("Widget Maker Guide", html.Element("head").Element("title").Value);
+            Assert.Equal("Variables.ProductName", html.Element("body").Element("h1").Element(MadCap + "variable").Attribute("name").Value);
+            var p = Body("Basics", "Welcome.htm").Element("p");
+            Assert.Equal("Variables.ProductName", p.Element(MadCap + "variable").Attribute("name").Value);
+            Assert.Equal("Welcome to .", p.Value);
+        }
+
+        [Fact]
+        public void KeywordsAddNoTextAndTheTextKeepsItsOrder()
+        {
+            var body = Body("Basics", "Getting Started.htm");
+            Assert.Equal("installation", body.Element("h1").Element(MadCap + "keyword").Attribute("term").Value);
+            Assert.Equal(new[] { "Getting Started", "Begin the installation here.", "Open the box.", "Plug it in.", "Parts", "Screws",
+                                 "Remember: ", "This goes ", "nowhere", ".", "Cell text" },
+                         body.DescendantNodes().OfType<XText>().Select(t => t.Value).Where(t => t.Trim().Length > 0));
+            Assert.Equal("Cell text", body.Element("table").Element("tr").Element("td").Value);
+        }
+
+        [Fact]
+        public void HelpContextReachesHeaderAndAliasFile()
+        {
+            string advanced = Path.Combine(folder, "Project", "Advanced");
+            Assert.Contains("#define IDH_WELCOME 1000", File.ReadAllText(Path.Combine(advanced, "HelpContextInfo.h")));
+            var map = XDocument.Load(Path.Combine(advanced, "HelpContextInfo.flali")).Root.Element("Map");
+            Assert.Equal("IDH_WELCOME", map.Attribute("Name").Value);
+            Assert.Equal("/Content/Guide/Basics/Welcome.htm", map.Attribute("Link").Value);
+        }
+
+        [Fact]
+        public void GlossaryTermTopicBecomesAnEntry()
+        {
+            var entry = XDocument.Load(Path.Combine(folder, "Project", "Glossaries", "Glossary.flglo")).Root.Element("GlossaryEntry");
+            Assert.Equal("Widget", entry.Element("Terms").Element("Term").Value);
+            Assert.Equal("/Content/Guide/Widget.htm", entry.Element("Definition").Attribute("Link").Value);
+        }
+    }
+}
