@@ -69,6 +69,10 @@ namespace AuthorItConverter.Tests
             var (folder, _, output) = converted.Run("/Book Admin Guide /Verbosity Log");
             Assert.True(File.Exists(Path.Combine(folder, "Content", "Guide", "Basics", "Administration.htm")));
             Assert.False(File.Exists(Path.Combine(folder, "Content", "Guide", "Basics", "Welcome.htm")));
+            Assert.True(File.Exists(Path.Combine(folder, "Content", "Guide", "Shared", "Shared Note.flsnp")));
+            Assert.Equal(new[] { "Admin Guide HTML5.fltar", "Admin Guide PDF.fltar" },
+                         Directory.GetFiles(Path.Combine(folder, "Project", "Targets")).Select(Path.GetFileName).OrderBy(f => f));
+            Assert.Contains("Administration", Converted.Read(folder, "Project", "TOCs", "Admin Guide.fltoc"));
             Assert.Contains("Info : Adding book '101' to relevant list.", output);
             Assert.DoesNotContain("\r", output);
             folder = converted.Run("/Book 100 /Verbosity Minimal").Folder;

@@ -8,25 +8,21 @@
                 xmlns:ait="http://www.authorit.com/xml/authorit" xmlns:aic="urn:aic"
                 xmlns:MadCap="http://www.madcapsoftware.com/Schemas/MadCap.xsd"
                 exclude-result-prefixes="ait aic">
+  <xsl:include href="aic://x/Page.xslt"/>
   <xsl:param name="is_snippet" select="'false'"/>
   <xsl:variable name="id" select="string(/*/ait:Object/ait:ID)"/>
 
   <xsl:template match="/ait:Topic | /ait:TitlePage">
     <xsl:variable name="heading" select="(ait:Headings/ait:All | ait:Headings/ait:PrintHeading | ait:Headings/ait:HelpHeading | ait:Headings/ait:WebHeading)[normalize-space()][1]"/>
-    <!-- The stylesheet lies in Content/Resources/Stylesheets; the content link starts with /Content/. -->
-    <xsl:variable name="link" select="aic:GetContentLink($id)"/>
-    <xsl:variable name="up">
-      <xsl:call-template name="up">
-        <xsl:with-param name="levels" select="string-length($link) - string-length(translate($link, '/', '')) - 2"/>
-      </xsl:call-template>
-    </xsl:variable>
     <xsl:if test="aic:ProcessHelpContextString($id, string(ait:HelpContextString), '0')"/>
     <html>
       <head>
         <xsl:if test="$is_snippet != 'true'">
           <title><xsl:value-of select="aic:InjectFirstVariablePermutation(string($heading))"/></title>
         </xsl:if>
-        <link href="{$up}Resources/Stylesheets/authorit.css" rel="stylesheet" type="text/css"/>
+        <xsl:call-template name="stylesheet">
+          <xsl:with-param name="id" select="$id"/>
+        </xsl:call-template>
       </head>
       <body>
         <xsl:if test="$is_snippet != 'true'">
@@ -40,16 +36,6 @@
         <xsl:apply-templates select="ait:Text/node()"/>
       </body>
     </html>
-  </xsl:template>
-
-  <xsl:template name="up">
-    <xsl:param name="levels"/>
-    <xsl:if test="$levels &gt; 0">
-      <xsl:text>../</xsl:text>
-      <xsl:call-template name="up">
-        <xsl:with-param name="levels" select="$levels - 1"/>
-      </xsl:call-template>
-    </xsl:if>
   </xsl:template>
 
   <!-- List paragraphs are gathered until the list ends, then come out as nested ul/ol. -->
