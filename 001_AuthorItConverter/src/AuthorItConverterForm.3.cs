@@ -319,7 +319,7 @@ namespace AuthorItConverter {
           System.IO.Path.GetDirectoryName(
             System.Reflection.Assembly.GetEntryAssembly().Location), "ReadMe.htm");
         try {
-          System.Diagnostics.Process.Start(readmeLocation);
+          OpenWithShell(readmeLocation);
         } catch (Exception exc) {
           MessageBox.Show(String.Format("{0} : {1}", exc.Message, readmeLocation),
                           "Exception", MessageBoxButtons.OKCancel, MessageBoxIcon.Error);
@@ -327,6 +327,18 @@ namespace AuthorItConverter {
       }
 
       return base.ProcessCmdKey(ref msg, keyData);
+    }
+
+    /// <summary>
+    /// Opens a file or folder with the program the desktop chooses. Off Windows that is xdg-open:
+    /// Mono's shell execute runs only executables.
+    /// </summary>
+    private static void OpenWithShell(String path) {
+      if (Path.DirectorySeparatorChar == '\\') {
+        System.Diagnostics.Process.Start(path);
+      } else {
+        System.Diagnostics.Process.Start("xdg-open", "\"" + path + "\"");
+      }
     }
 
     private void OnPauseButtonClicked(Object sender, EventArgs e) {

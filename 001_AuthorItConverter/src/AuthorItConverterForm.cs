@@ -325,7 +325,7 @@ namespace AuthorItConverter
                 // never block on a dialog.
                 if(mCommandConfig == null && MessageBox.Show(this, "Processing completed, would you like to open the project folder?", "Complete", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
                 {
-                    System.Diagnostics.Process.Start(RootFolder);
+                    OpenWithShell(RootFolder);
                 }
             }));
             
