@@ -642,7 +642,7 @@ namespace AuthorItConverter
             {
                 var fids = Values(mAuthorItDoc, string.Format("/ait:AuthorIT/ait:Objects/ait:Topic[ait:Object/ait:ID/text() = '{0}']/ait:Object/ait:FolderID", idto), log:true);
                 if (snippet && (PathOption.HasFlag(PathGenerationOptions.FlatStyle) || PathOption.HasFlag(PathGenerationOptions.CondensedStyle)))
-                    to = Path.Combine(RootFolder, "Content\\resources\\Snippets", FixNameChars(GetTopicTitle(idto)))+".flsnp";
+                    to = Path.Combine(RootFolder, "Content", "Resources", "Snippets", FixNameChars(GetTopicTitle(idto)))+".flsnp";
                 else
                     to = PathOption.HasFlag(PathGenerationOptions.FlatStyle) || PathOption.HasFlag(PathGenerationOptions.CondensedStyle) 
                       ?  string.Format("{0}.{1}", Path.Combine(RootFolder, "Content", FixNameChars(GetTopicTitle(idto))), snippet?"flsnp":"htm")

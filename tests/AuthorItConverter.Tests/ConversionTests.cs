@@ -44,6 +44,8 @@ namespace AuthorItConverter.Tests
             Assert.True(File.Exists(Path.Combine(folder, "Content", "Resources", "Snippets", "Shared Note.flsnp")));
             Assert.True(File.Exists(Path.Combine(folder, "Content", "Resources", "Images", "logo.png")));
             Assert.False(Directory.Exists(Path.Combine(folder, "Content", "Guide")));
+            // The snippet is also a topic of the other book; the reference still finds the snippet.
+            Assert.Contains("src=\"Resources/Snippets/Shared Note.flsnp\"", Converted.Read(folder, "Content", "Welcome.htm"));
             Assert.Matches(@"\rIdentifying folders [/\-\\|]", output);
             Assert.DoesNotContain("Info :", output);
         }
