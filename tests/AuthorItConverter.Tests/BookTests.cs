@@ -9,7 +9,6 @@ namespace AuthorItConverter.Tests
     [Collection("Converted")]
     public class BookTests
     {
-        static readonly XNamespace MadCap = "http://www.madcapsoftware.com/Schemas/MadCap.xsd";
         readonly string folder;
 
         public BookTests(Converted converted)
@@ -19,7 +18,7 @@ namespace AuthorItConverter.Tests
 
         XElement Load(params string[] path)
         {
-            return XDocument.Load(Path.Combine(folder, Path.Combine(path))).Root;
+            return Converted.Load(folder, path);
         }
 
         [Fact]
@@ -57,7 +56,7 @@ namespace AuthorItConverter.Tests
         {
             var body = Load("Content", "Guide", file).Element("body");
             Assert.Equal(title, body.Element("h1").Value);
-            Assert.NotNull(body.Element(MadCap + proxy));
+            Assert.NotNull(body.Element(Converted.MadCap + proxy));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Xml.Linq;
 using Xunit;
 
 namespace AuthorItConverter.Tests
@@ -30,6 +31,13 @@ namespace AuthorItConverter.Tests
                 var (code, output) = ConsoleRun.Run($"/Input \"{Export}\" /Output \"{folder}\" /Clean {key}");
                 return (folder, code, output);
             })).Value;
+        }
+
+        public static XNamespace MadCap { get; } = "http://www.madcapsoftware.com/Schemas/MadCap.xsd";
+
+        public static XElement Load(string folder, params string[] parts)
+        {
+            return XDocument.Load(Path.Combine(folder, Path.Combine(parts))).Root;
         }
 
         public static string Read(string folder, params string[] parts)

@@ -8,7 +8,7 @@ namespace AuthorItConverter.Tests
     [Collection("Converted")]
     public class TopicTests
     {
-        static readonly XNamespace MadCap = "http://www.madcapsoftware.com/Schemas/MadCap.xsd";
+        static readonly XNamespace MadCap = Converted.MadCap;
         readonly string folder;
 
         public TopicTests(Converted converted)
@@ -18,13 +18,13 @@ namespace AuthorItConverter.Tests
 
         XElement Body(params string[] path)
         {
-            return XDocument.Load(Path.Combine(folder, "Content", "Guide", Path.Combine(path))).Root.Element("body");
+            return Converted.Load(folder, "Content", "Guide", Path.Combine(path)).Element("body");
         }
 
         [Fact]
         public void TopicHasHeadStylesheetHeadingAndStyledText()
         {
-            var html = XDocument.Load(Path.Combine(folder, "Content", "Guide", "Basics", "Welcome.htm")).Root;
+            var html = Converted.Load(folder, "Content", "Guide", "Basics", "Welcome.htm");
             Assert.Equal("html", html.Name);
             Assert.Equal(MadCap.NamespaceName, html.GetNamespaceOfPrefix("MadCap")?.NamespaceName);
             Assert.Equal("Welcome", html.Element("head").Element("title").Value);
@@ -39,7 +39,7 @@ namespace AuthorItConverter.Tests
         [Fact]
         public void SnippetHoldsOnlyItsText()
         {
-            var html = XDocument.Load(Path.Combine(folder, "Content", "Guide", "Shared", "Shared Note.flsnp")).Root;
+            var html = Converted.Load(folder, "Content", "Guide", "Shared", "Shared Note.flsnp");
             Assert.Null(html.Element("head").Element("title"));
             Assert.Equal(new[] { "This note is shared." }, html.Element("body").DescendantNodes().OfType<XText>().Select(t => t.Value));
         }
@@ -87,7 +87,7 @@ namespace AuthorItConverter.Tests
         [Fact]
         public void VariablesBecomeElementsAndTheTitleTakesTheFirstValue()
         {
-            var html = XDocument.Load(Path.Combine(folder, "Content", "Guide", "<ProductName> Guide.htm")).Root;
+            var html = Converted.Load(folder, "Content", "Guide", "<ProductName> Guide.htm");
             Assert.Equal("Widget Maker Guide", html.Element("head").Element("title").Value);
             Assert.Equal("Variables.ProductName", html.Element("body").Element("h1").Element(MadCap + "variable").Attribute("name").Value);
             var p = Body("Basics", "Welcome.htm").Element("p");
@@ -111,7 +111,7 @@ namespace AuthorItConverter.Tests
         {
             string advanced = Path.Combine(folder, "Project", "Advanced");
             Assert.Contains("#define IDH_WELCOME 1000", File.ReadAllText(Path.Combine(advanced, "HelpContextInfo.h")));
-            var map = XDocument.Load(Path.Combine(advanced, "HelpContextInfo.flali")).Root.Element("Map");
+            var map = Converted.Load(advanced, "HelpContextInfo.flali").Element("Map");
             Assert.Equal("IDH_WELCOME", map.Attribute("Name").Value);
             Assert.Equal("/Content/Guide/Basics/Welcome.htm", map.Attribute("Link").Value);
         }
@@ -119,7 +119,7 @@ namespace AuthorItConverter.Tests
         [Fact]
         public void GlossaryTermTopicBecomesAnEntry()
         {
-            var entry = XDocument.Load(Path.Combine(folder, "Project", "Glossaries", "Glossary.flglo")).Root.Element("GlossaryEntry");
+            var entry = Converted.Load(folder, "Project", "Glossaries", "Glossary.flglo").Element("GlossaryEntry");
             Assert.Equal("Widget", entry.Element("Terms").Element("Term").Value);
             Assert.Equal("/Content/Guide/Widget.htm", entry.Element("Definition").Attribute("Link").Value);
         }
