@@ -27,7 +27,7 @@ namespace AuthorItConverter.Tests
         {
             return runs.GetOrAdd(options, key => new Lazy<(string, int, string)>(() =>
             {
-                string folder = Path.Combine(root, runs.Count.ToString());
+                string folder = Path.Combine(root, Guid.NewGuid().ToString("N"));
                 var (code, output) = ConsoleRun.Run($"/Input \"{Export}\" /Output \"{folder}\" /Clean {key}");
                 return (folder, code, output);
             })).Value;

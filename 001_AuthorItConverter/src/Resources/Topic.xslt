@@ -39,7 +39,7 @@
   </xsl:template>
 
   <!-- List paragraphs are gathered until the list ends, then come out as nested ul/ol. -->
-  <xsl:template match="ait:p[aic:IsList(string(@id))]">
+  <xsl:template match="ait:p[aic:IsList(string(@id))]" priority="1">
     <xsl:value-of select="aic:PushListNode(.)"/>
     <xsl:if test="not(aic:IsNextListContinue(following-sibling::*[1]))">
       <xsl:apply-templates select="aic:PopListNodes()"/>
