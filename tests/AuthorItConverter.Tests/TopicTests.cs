@@ -85,11 +85,11 @@ namespace AuthorItConverter.Tests
         }
 
         [Fact]
-        public void VariablesBecomeElementsAndTheTitleTakesTheFirstValue()
+        public void VariablesBecomeElementsAndTheHeadingTakesTheFirstValue()
         {
             var html = Converted.Load(folder, "Content", "Guide", "<ProductName> Guide.htm");
             Assert.Equal("Widget Maker Guide", html.Element("head").Element("title").Value);
-            Assert.Equal("Variables.ProductName", html.Element("body").Element("h1").Element(MadCap + "variable").Attribute("name").Value);
+            Assert.Equal("Widget Maker Guide", html.Element("body").Element("h1").Value);
             var p = Body("Basics", "Welcome.htm").Element("p");
             Assert.Equal("Variables.ProductName", p.Element(MadCap + "variable").Attribute("name").Value);
             Assert.Equal("Welcome to .", p.Value);

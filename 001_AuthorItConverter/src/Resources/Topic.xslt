@@ -30,7 +30,7 @@
             <xsl:if test="not(aic:SetCurrentTopicID($id))">
               <xsl:copy-of select="aic:GetKeywordNodes()"/>
             </xsl:if>
-            <xsl:apply-templates select="$heading/text()"/>
+            <xsl:value-of select="aic:InjectFirstVariablePermutation(string($heading))"/>
           </h1>
         </xsl:if>
         <xsl:apply-templates select="ait:Text/node()"/>
