@@ -597,11 +597,13 @@ namespace AuthorItConverter
 
         /// <summary>
         /// Cancellation is raised as an exception so the whole conversion unwinds from any depth.
-        /// The message is logged first on the UI thread.
+        /// The message is logged first on the UI thread. Threads the form starts itself (in
+        /// ActiveThreads) finish their item and give back their slot instead, since an exception
+        /// leaving them would end the program; the worker stops at its next check.
         /// </summary>
         private void CheckCancellation()
         {
-            if(mConvertWorker.CancellationPending)
+            if(mConvertWorker.CancellationPending && !ActiveThreads.ContainsKey(Thread.CurrentThread.ManagedThreadId))
             {
                 string cancelled = string.Format("{0} : {1}", LogLevel.Info, "Processing cancelled.");
                 Invoke(new System.Action(() =>
