@@ -353,7 +353,7 @@ namespace AuthorItConverter
                     // Unattended runs wait until every affinity slot is released. The cooldown
                     // only drops on 30 ms polls where the count did not change, so about 100
                     // stalled polls (about 3 s) end the wait. After that the process exits with
-                    // -1.
+                    // -1; Exit skips the finally below, so the log is flushed first.
                     int cooldown = 100;
                     int currentCount = mAffinity.CurrentCount;
                     while(mAffinity.CurrentCount != Environment.ProcessorCount && cooldown > 0)
@@ -365,6 +365,7 @@ namespace AuthorItConverter
                         currentCount = mAffinity.CurrentCount;
                         Thread.Sleep(30);
                     }
+                    lock (mLogFile) { mLogFile.Flush(); }
                     Environment.Exit(-1);
                 }
             }

@@ -83,6 +83,14 @@ namespace AuthorItConverter.Tests
         }
 
         [Fact]
+        public void LogFileEndsWithTheLastLoggedLine()
+        {
+            var (folder, _, output) = converted.Run("/Book Admin Guide /Verbosity Log");
+            string last = output.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Last();
+            Assert.EndsWith(" : " + last, File.ReadAllLines(Path.Combine(folder, "AuthorItConverter.log")).Last());
+        }
+
+        [Fact]
         public void DefaultFolderAndAnExistingOneAskedAbout()
         {
             string dir = Path.Combine(Path.GetTempPath(), "aic-" + Guid.NewGuid().ToString("N"));
