@@ -725,8 +725,11 @@ namespace AuthorItConverter {
         doc.LoadXml(xpni.Current.OuterXml);
         if (HasLocID(doc) && !IsTargetLocID(doc)) {
           // Early return for another locale still has to release the slot taken before the thread
-          // started.
-          if (!bypass) { mAffinity.Release(); }
+          // started, and drop the thread from the active table.
+          if (!bypass) { mAffinity.Release();
+            Thread thread;
+            ActiveThreads.TryRemove(Thread.CurrentThread.ManagedThreadId, out thread);
+          }
           return;
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Xunit;
 
 namespace AuthorItConverter.Tests
@@ -88,6 +89,36 @@ namespace AuthorItConverter.Tests
             var (folder, _, output) = converted.Run("/Book Admin Guide /Verbosity Log");
             string last = output.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Last();
             Assert.EndsWith(" : " + last, File.ReadAllLines(Path.Combine(folder, "AuthorItConverter.log")).Last());
+        }
+
+        [Fact]
+        public void AFileOfAnotherLocaleIsSkippedWithoutWaitingForItsThread()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "aic-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                XDocument export = XDocument.Load(Converted.Export);
+                XNamespace ait = export.Root.Name.Namespace;
+                XElement file = export.Descendants(ait + "File").Single();
+                file.Element(ait + "Object").Add(new XElement(ait + "LocID", 1));
+                XElement other = new XElement(file);
+                other.Element(ait + "Object").SetElementValue(ait + "ID", 401);
+                other.Element(ait + "Object").SetElementValue(ait + "LocID", 2);
+                other.SetElementValue(ait + "PrintFilename", "logo2.png");
+                file.AddAfterSelf(other);
+                export.Save(Path.Combine(dir, "Guide.xml"));
+
+                var (_, output) = ConsoleRun.Run($"/Input \"{Path.Combine(dir, "Guide.xml")}\" /Output \"{Path.Combine(dir, "out")}\" /Clean /Verbosity Log");
+                Assert.Equal(new[] { "logo.png" },
+                             Directory.GetFiles(Path.Combine(dir, "out", "Content", "Guide", "Images")).Select(Path.GetFileName));
+                Assert.Contains("Info : Converting variables", output);
+                Assert.DoesNotContain("Cancelling remaining threads.", output);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]
