@@ -186,7 +186,7 @@ namespace AuthorItConverter
                 string authorFileName = GetSafeFileName(fNames.FirstOrDefault(s => !string.IsNullOrEmpty(s) && !s.Any(c => Path.GetInvalidFileNameChars().Contains(c))));
                 string authorFolderName = GetSafePathName(webFolders.FirstOrDefault(s => !string.IsNullOrEmpty(s)));
                 IEnumerable<string> fNamesClean = fNames.Where(item => !string.IsNullOrEmpty(item) && !item.Any(c => Path.GetInvalidFileNameChars().Contains(c))).Select(item => GetSafeFileName(item));
-                IEnumerable<string> wFoldersClean = fNames.Where(item => !string.IsNullOrEmpty(item) && !item.Any(c => Path.GetInvalidFileNameChars().Contains(c))).Select(item => GetSafeFileName(item));
+                IEnumerable<string> wFoldersClean = webFolders.Where(item => !string.IsNullOrEmpty(item) && !item.Any(c => Path.GetInvalidFileNameChars().Contains(c))).Select(item => GetSafeFileName(item));
                 string fileName = string.Empty;
                 string alternateFileName = string.Empty;
                 string ext = ePicExts.FirstOrDefault();
@@ -244,8 +244,8 @@ namespace AuthorItConverter
                                          .Where(item => item.Trim().Count() > 0
                                                       && !item.Any(c => Path.GetInvalidFileNameChars().Contains(c))));
                 // The ID-based name is always tried as a last candidate. For example, ID 42 with
-                // ".png" gives "42.png".
-                string relFilename = fileIDs.First() + ext;
+                // "png" or ".png" gives "42.png".
+                string relFilename = fileIDs.First() + (string.IsNullOrEmpty(ext) || ext.StartsWith(".") ? string.Empty : ".") + ext;
                 relPaths.Add(relFilename);
                 var dirs = relFolders.ToArray();
                 var resources = relPaths.ToArray();
@@ -429,10 +429,10 @@ namespace AuthorItConverter
                                 mOutputPaths[ids.First()] = mOutputPaths.Values.Where(s =>
                                                          path.Equals(s, StringComparison.InvariantCultureIgnoreCase)).Count() > 0 ? alternatePath : path;
                             }
+                            // A topic with no folder ID gets no map entry, so only a mapped topic
+                            // is logged with its path.
+                            Log(LogLevel.Info, "Topic '{0}' resolves to '{1}.'", ids.First(), mOutputPaths[ids.First()]);
                         }
-                    // A topic with no folder ID gets no map entry, so this lookup depends on an
-                    // earlier entry for the same ID.
-                    Log(LogLevel.Info, "Topic '{0}' resolves to '{1}.'", ids.First(), mOutputPaths[ids.First()]);
                     Increment();
                     }
                     else
@@ -520,11 +520,11 @@ namespace AuthorItConverter
                 else
                 {
                     // Each invalid file-name character is removed with a regex. The characters *,
-                    // ? and \ are escaped first, because each is a regex metacharacter.
+                    // ?, \ and | are escaped first, because each is a regex metacharacter.
                     foreach (Char c in Path.GetInvalidFileNameChars())
                     {
                         string regex = c.ToString();
-                        if (regex.Equals("*") || regex.Equals("?") || regex.Equals("\\"))
+                        if (regex.Equals("*") || regex.Equals("?") || regex.Equals("\\") || regex.Equals("|"))
                         {
                             regex = string.Format("\\{0}", regex);
                         }
@@ -573,7 +573,7 @@ namespace AuthorItConverter
                     foreach (Char c in Path.GetInvalidFileNameChars())
                     {
                         string regex = c.ToString();
-                        if (regex.Equals("*") || regex.Equals("?") || regex.Equals("\\"))
+                        if (regex.Equals("*") || regex.Equals("?") || regex.Equals("\\") || regex.Equals("|"))
                         {
                             regex = string.Format("\\{0}", regex);
                         }
@@ -620,7 +620,7 @@ namespace AuthorItConverter
                     foreach (Char c in Path.GetInvalidFileNameChars())
                     {
                         string regex = c.ToString();
-                        if (regex.Equals("*") || regex.Equals("?") || regex.Equals("\\"))
+                        if (regex.Equals("*") || regex.Equals("?") || regex.Equals("\\") || regex.Equals("|"))
                         {
                             regex = string.Format("\\{0}", regex);
                         }

@@ -119,7 +119,7 @@ namespace AuthorItConverter {
           // "authorit.flglo" is used.
           string title = titles.Where( s => !String.IsNullOrEmpty(s) ).FirstOrDefault();
           if (!string.IsNullOrEmpty(title)) {
-            glossName = title + ".flglo";
+            glossName = GetSafeFileName(title) + ".flglo";
           }
         }
       }
@@ -209,9 +209,8 @@ namespace AuthorItConverter {
     /// trying to manage XmlWriter formatting.
     /// </description>
     private void Transform(string transPath, Stream input, string outPath, Dictionary<string, string> parms = null, ConformanceLevel conf = ConformanceLevel.Document ) {
-      // OpenWrite does not truncate, so a shorter result leaves the end of an older, longer file
-      // in place.
-      using (FileStream outStream = File.OpenWrite( outPath )) {
+      // Create truncates, so no end of an older, longer file is left in place.
+      using (FileStream outStream = File.Create( outPath )) {
         Transform(transPath, input, outStream, parms, conf);
         outStream.Close();
       }
@@ -240,8 +239,10 @@ namespace AuthorItConverter {
             // The settings turn the XSLT document() function off and embedded script on.
             XsltSettings transSettings = new XsltSettings(false, true);
             AssemblyResolver resolver = new AssemblyResolver();
-            XmlReader inReader = XmlReader.Create(this.GetType().Assembly.GetManifestResourceStream(transPath));
-            compiledTransform.Load(inReader, transSettings, resolver);
+            using (Stream inStream = this.GetType().Assembly.GetManifestResourceStream(transPath))
+            using (XmlReader inReader = XmlReader.Create(inStream)) {
+              compiledTransform.Load(inReader, transSettings, resolver);
+            }
           } catch (Exception ex) {
             Log(ex);
           }
@@ -406,9 +407,9 @@ namespace AuthorItConverter {
         }
       }
 
-      // The output folder is marked for clearing whenever it had content, whether or not the user
-      // agreed.
-      mClearOutputFolder = files.Count > 0;
+      // The output folder is marked for clearing when it had content and the user agreed, or the
+      // command line asked for Clean; a window run that is declined does not convert at all.
+      mClearOutputFolder = files.Count > 0 && (mCommandConfig == null || mCommandConfig.Clean);
 
       mMessagesList.Tag = null;
       mMessagesList.Items.Clear();
@@ -546,8 +547,10 @@ namespace AuthorItConverter {
     private void Log(LogLevel ll, string msg, params object[] parms) {
       // The Detail flag is removed with XOR so the level name shows without it, for example "Error
       // : Detail : text".
-      string formatted = ll.HasFlag(LogLevel.Detail) ? String.Format("{0} : Detail : {1}", ll ^ LogLevel.Detail, String.Format(msg, parms))
-                                                     : String.Format("{0} : {1}", ll, String.Format(msg, parms));
+      // A message without parameters is taken as it is, so braces in its text stay literal.
+      string text = parms.Length > 0 ? String.Format(msg, parms) : msg;
+      string formatted = ll.HasFlag(LogLevel.Detail) ? String.Format("{0} : Detail : {1}", ll ^ LogLevel.Detail, text)
+                                                     : String.Format("{0} : {1}", ll, text);
       // Trace-level messages go only to the debug trace output, not to the log file or the list.
       if (!ll.HasFlag(LogLevel.Trace)) {
         string logPath = Path.Combine(RootFolder, "AuthorItConverter.log");
@@ -573,11 +576,14 @@ namespace AuthorItConverter {
       // Cancellation is checked on each log line, so a worker that never logs never notices a
       // cancel request.
       CheckCancellation();
-      // Blocks while the pause button holds the semaphore, then hands it straight back, so every
-      // log call is a pause point; releasing at once keeps later callers from queuing behind this
-      // one.
-      mPauseSemaphore.Wait();
-      mPauseSemaphore.Release();
+      // Off the window's thread, blocks while the pause button holds the semaphore, then hands it
+      // straight back, so every worker log call is a pause point; releasing at once keeps later
+      // callers from queuing behind this one. The window's thread never waits here, or Resume
+      // could not be clicked.
+      if (InvokeRequired) {
+        mPauseSemaphore.Wait();
+        mPauseSemaphore.Release();
+      }
     }
 
     public bool Trace(string trace) {
@@ -719,6 +725,9 @@ namespace AuthorItConverter {
         mAffinity.Wait();
       }
 
+      // Process runs the caller's iterator to its end once this returns, so the thread reads a
+      // copy of its own.
+      xpni = xpni.Clone();
       ThreadStart ts = new ThreadStart(() => { 
         if (!bypass) { ActiveThreads[Thread.CurrentThread.ManagedThreadId] = Thread.CurrentThread; }
         XmlDocument doc = new XmlDocument();

@@ -25,105 +25,119 @@ namespace AuthorItConverter
         /// </summary>
         private void ProcessTopic(XPathNodeIterator xpni)
         {
+            // Process runs the caller's iterator to its end once this returns, so the thread reads
+            // a copy of its own.
+            xpni = xpni.Clone();
             mAffinity.Wait();
             new Thread(
                 delegate ()
                 {
                     var current = Thread.CurrentThread;
                     ActiveThreads[current.ManagedThreadId] = current;
-
-                    XmlDocument realized = new System.Xml.XmlDocument();
-                    realized.LoadXml(xpni.Current.OuterXml);
-
-                    // ids covers both topics and title pages. bases only covers topics, so a title
-                    // page gets an empty array and bases.FirstOrDefault() yields null.
-                    string[] ids = Values(realized, "ait:Topic/ait:Object/ait:ID | ait:TitlePage/ait:Object/ait:ID");
-                    string[] bases = Values(realized, "ait:Topic/ait:Object/ait:BasedOn");
-
-                    // A topic is skipped when it carries a localisation id other than the target
-                    // one, or when it is outside the relevant books and is not a snippet. Snippets
-                    // are kept even outside the relevant books.
-                    if ((HasLocID(realized) && !IsTargetLocID(realized)) ||
-                       (!IsInRelevantBooks(realized) && !IsSnippet(ids.First())))
+                    try
                     {
-                        mAffinity.Release();
-                        Thread thread;
-                        ActiveThreads.TryRemove(Thread.CurrentThread.ManagedThreadId, out thread);
-                        return;
-                    }
+                        XmlDocument realized = new System.Xml.XmlDocument();
+                        realized.LoadXml(xpni.Current.OuterXml);
 
-                    // The id is queued as output before the template check, so templates are
-                    // recorded in mOutputTopics even though nothing is written for them.
-                    mOutputTopics.Enqueue(ids.First());
-                    string[] folders = Values(realized, "ait:Topic/ait:Object/ait:FolderID | ait:TitlePage/ait:Object/ait:FolderID");
+                        // ids covers both topics and title pages. bases only covers topics, so a title
+                        // page gets an empty array and bases.FirstOrDefault() yields null.
+                        string[] ids = Values(realized, "ait:Topic/ait:Object/ait:ID | ait:TitlePage/ait:Object/ait:ID");
+                        string[] bases = Values(realized, "ait:Topic/ait:Object/ait:BasedOn");
 
-                    if (IsTemplate(realized.DocumentElement))
-                    {
-                        mAffinity.Release();
-                        Thread thread;
-                        ActiveThreads.TryRemove(Thread.CurrentThread.ManagedThreadId, out thread);
-                        return;
-                    }
-
-                    if (folders != null && folders.Length > 0)
-                    {
-                        EnsureFolderExists(folders.First());
-                    }
-
-                    if (ids.Length > 0 &&
-                       mOutputPaths.ContainsKey(ids.First()))
-                    {
-                        try
+                        // A topic is skipped when it carries a localisation id other than the target
+                        // one, or when it is outside the relevant books and is not a snippet. Snippets
+                        // are kept even outside the relevant books.
+                        if ((HasLocID(realized) && !IsTargetLocID(realized)) ||
+                           (!IsInRelevantBooks(realized) && !IsSnippet(ids.First())))
                         {
-                            // A snippet that is also used as a topic is written twice. First it
-                            // goes out as an .htm topic under its title, and its path is stored in
-                            // mAlternateTopicPaths. Then it goes out again at its usual output
-                            // path below.
-                            if (IsSnippitAlsoATopic(ids.First(), bases.FirstOrDefault()))
+                            mAffinity.Release();
+                            Thread thread;
+                            ActiveThreads.TryRemove(Thread.CurrentThread.ManagedThreadId, out thread);
+                            return;
+                        }
+
+                        // The id is queued as output before the template check, so templates are
+                        // recorded in mOutputTopics even though nothing is written for them.
+                        mOutputTopics.Enqueue(ids.First());
+                        string[] folders = Values(realized, "ait:Topic/ait:Object/ait:FolderID | ait:TitlePage/ait:Object/ait:FolderID");
+
+                        if (IsTemplate(realized.DocumentElement))
+                        {
+                            mAffinity.Release();
+                            Thread thread;
+                            ActiveThreads.TryRemove(Thread.CurrentThread.ManagedThreadId, out thread);
+                            return;
+                        }
+
+                        if (folders != null && folders.Length > 0)
+                        {
+                            EnsureFolderExists(folders.First());
+                        }
+
+                        if (ids.Length > 0 &&
+                           mOutputPaths.ContainsKey(ids.First()))
+                        {
+                            try
                             {
-                                // With FlatStyle every such topic lands in RootFolder\Content.
-                                // Otherwise it follows the source folder.
-                                string folderPath = PathOption.HasFlag(PathGenerationOptions.FlatStyle) ? Path.Combine(RootFolder, "Content") : GetFolder(folders.First());
-                                string topicFile = string.Format("{0}.{1}", GetTopicTitle(ids.First()), "htm");
-                                var fullPath = Path.Combine(FixPathChars(folderPath), FixNameChars(topicFile));
-                                mAlternateTopicPaths[ids.First()] = fullPath;
-                                // mCurrentTopicPaths is keyed by thread id so that code run during
-                                // Transform can find the file this thread is writing. It must be
-                                // set before each Transform call.
-                                mCurrentTopicPaths[Thread.CurrentThread.ManagedThreadId] = fullPath;
-                                Transform(xpni, fullPath, null, ConformanceLevel.Document);
+                                // A snippet that is also used as a topic is written twice. First it
+                                // goes out as an .htm topic under its title, and its path is stored in
+                                // mAlternateTopicPaths. Then it goes out again at its usual output
+                                // path below.
+                                if (IsSnippitAlsoATopic(ids.First(), bases.FirstOrDefault()))
+                                {
+                                    // With FlatStyle every such topic lands in RootFolder\Content.
+                                    // Otherwise it follows the source folder.
+                                    string folderPath = PathOption.HasFlag(PathGenerationOptions.FlatStyle) ? Path.Combine(RootFolder, "Content") : GetFolder(folders.First());
+                                    string topicFile = string.Format("{0}.{1}", GetTopicTitle(ids.First()), "htm");
+                                    var fullPath = Path.Combine(FixPathChars(folderPath), FixNameChars(topicFile));
+                                    mAlternateTopicPaths[ids.First()] = fullPath;
+                                    // mCurrentTopicPaths is keyed by thread id so that code run during
+                                    // Transform can find the file this thread is writing. It must be
+                                    // set before each Transform call.
+                                    mCurrentTopicPaths[Thread.CurrentThread.ManagedThreadId] = fullPath;
+                                    Transform(xpni, fullPath, null, ConformanceLevel.Document);
+                                }
+                                var xslts = new Dictionary<string, string>();
+                                // Passed to the stylesheet as the lowercase strings "true" or "false".
+                                xslts["is_snippet"] = IsSnippet(ids.First()).ToString().ToLower();
+                                mCurrentTopicPaths[Thread.CurrentThread.ManagedThreadId] = FixPathChars(mOutputPaths[ids.First()]);
+                                Transform(xpni, FixPathChars(mOutputPaths[ids.First()]), xslts, ConformanceLevel.Document);
                             }
-                            var xslts = new Dictionary<string, string>();
-                            // Passed to the stylesheet as the lowercase strings "true" or "false".
-                            xslts["is_snippet"] = IsSnippet(ids.First()).ToString().ToLower();
-                            mCurrentTopicPaths[Thread.CurrentThread.ManagedThreadId] = mOutputPaths[ids.First()];
-                            Transform(xpni, FixPathChars(mOutputPaths[ids.First()]), xslts, ConformanceLevel.Document);
+                            catch (Exception er)
+                            {
+                                Log(er);
+                            }
                         }
-                        catch (Exception er)
+                        else
                         {
-                            Log(er);
+                            Log(ids.Length > 0 ? new Exception("Could not find topic (" + ids.First() + ").") : new Exception("Could not query for id."));
                         }
-                    }
-                    else
-                    {
-                        Log(ids.Length > 0 ? new Exception("Could not find topic (" + ids.First() + ").") : new Exception("Could not query for id."));
-                    }
 
-                    // Glossary entries are collected after the topic's own output.
-                    // ProcessTopicGlossaryEntry prefers the path stored in mAlternateTopicPaths,
-                    // so this must run after the snippet-as-topic step above.
-                    if (bases != null &&
-                        bases.Length > 0 &&
-                        IsGlossaryTemplate(bases.First()))
-                    {
-                        //Process topic for glossary topic
-                        ProcessTopicGlossaryEntry(xpni);
-                    }
+                        // Glossary entries are collected after the topic's own output.
+                        // ProcessTopicGlossaryEntry prefers the path stored in mAlternateTopicPaths,
+                        // so this must run after the snippet-as-topic step above.
+                        if (bases != null &&
+                            bases.Length > 0 &&
+                            IsGlossaryTemplate(bases.First()))
+                        {
+                            //Process topic for glossary topic
+                            ProcessTopicGlossaryEntry(xpni);
+                        }
 
-                    mAffinity.Release();
-                    Thread temp;
-                    ActiveThreads.TryRemove(current.ManagedThreadId, out temp);
-                    return;
+                        mAffinity.Release();
+                        Thread temp;
+                        ActiveThreads.TryRemove(current.ManagedThreadId, out temp);
+                        return;
+                    }
+                    catch (Exception er)
+                    {
+                        // An error outside the transform's own handler, such as a topic with no id,
+                        // still gives back the slot and the thread's entry.
+                        Log(er);
+                        mAffinity.Release();
+                        Thread temp;
+                        ActiveThreads.TryRemove(current.ManagedThreadId, out temp);
+                    }
                 }).Start();
         }
 
@@ -280,6 +294,11 @@ namespace AuthorItConverter
 
             string[] ids = Values(realized, "ait:Topic/ait:Object/ait:ID");
             string[] terms = Values(realized, "ait:Topic/ait:Headings/ait:All|ait:Topic/ait:Headings/ait:PrintHeading|ait:Topic/ait:Headings/ait:HelpHeading|ait:Topic/ait:Headings/ait:WebHeading");
+            // A topic with no output path has no page for the definition to link to.
+            if (!mOutputPaths.ContainsKey(ids.First()))
+            {
+                return;
+            }
             string dpath = mOutputPaths[ids.First()];
             string bogus = Path.Combine(RootFolder, "bogus.flprj");
             string rpath = RelativePathFromPath(bogus, dpath);

@@ -8,6 +8,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Resources;
 using System.Runtime.InteropServices;
+using System.Security;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -73,12 +74,14 @@ namespace AuthorItConverter
                     {
                         try
                         {
-                            var book = Values(doc, "/ait:AuthorIT/ait:Objects/ait:Book[ait:Object/ait:Description/text() = '" + mCommandConfig.Book + "']/ait:Object/ait:ID", log:true);
+                            // The name is compared here, not pasted into the query, so any text
+                            // in it is taken as it is.
+                            var book = bookNodes.Cast<XmlNode>().Where(b => Values(b, "ait:Object/ait:Description/text()", log:true).Contains(mCommandConfig.Book)).SelectMany(b => Values(b, "ait:Object/ait:ID", log:true)).ToArray();
                             if (book.Count() > 0)
                                 bookIds = book;
                             else
                             {
-                                book = Values(doc, "/ait:AuthorIT/ait:Objects/ait:Book[ait:Object/ait:ID/text() = '" + mCommandConfig.Book + "']/ait:Object/ait:ID", log:true);
+                                book = bookNodes.Cast<XmlNode>().SelectMany(b => Values(b, "ait:Object/ait:ID/text()", log:true)).Where(id => id == mCommandConfig.Book).ToArray();
                                 if (book.Count() > 0)
                                     bookIds = book;
                             }
@@ -178,7 +181,7 @@ namespace AuthorItConverter
             var helpcontextString = Values(mAuthorItDoc, string.Format("/ait:AuthorIT/ait:Objects/ait:Topic[ait:Object/ait:ID/text() ='{0}']/ait:HelpContextString", id), log:true);
             if (bookNodes.Count > 0 || (helpcontextString.Length > 0 && !string.IsNullOrEmpty(helpcontextString.First())))
                 return true;
-            return basedOn.Count() > 0 && IsGlossaryTemplate(basedOn);
+            return !string.IsNullOrEmpty(basedOn) && IsGlossaryTemplate(basedOn);
         }
 
         private bool IsTemplate(XmlNode obj)
@@ -408,7 +411,7 @@ namespace AuthorItConverter
         {
             var kea = new XElement("p");
             foreach (var keyword in GetKeywords(GetCurrentTopicID()))
-                kea.Add(XElement.Parse(string.Format("<MadCap:keyword  xmlns:MadCap=\"{0}\" term=\"{1}\"/>", MadCapURI, keyword)));
+                kea.Add(XElement.Parse(string.Format("<MadCap:keyword  xmlns:MadCap=\"{0}\" term=\"{1}\"/>", MadCapURI, SecurityElement.Escape(keyword))));
             var navigator = CreateIterator(kea, "child::node()", new string[][] { new string[] { "MadCap", MadCapURI } });
             // The flag is set even when the topic has no keywords, which lets callers know
             // emission was attempted for this topic.
@@ -451,13 +454,12 @@ namespace AuthorItConverter
                 var splat = text.Split(new[] { keyword }, StringSplitOptions.None);
                 if (splat.Length != 0)
                 {
+                    // Pieces are told apart by their position, since two of them can be equal, for
+                    // example two empty strings.
+                    var index = 0;
                     foreach (var phrase in splat)
                     {
-                        // Array.IndexOf returns the first match, so if two pieces are equal, for
-                        // example two empty strings, the earlier piece is treated as the earlier
-                        // position. A repeated piece that is really the last one still gets a
-                        // keyword appended after it.
-                        if (Array.IndexOf(splat, phrase) == (splat.Length - 1))
+                        if (index++ == (splat.Length - 1))
                         {
                             if (HasKeywords(phrase, id))
                                 p.Add(Unveil(WrapKeywords(phrase, id, tbd)));
@@ -470,7 +472,7 @@ namespace AuthorItConverter
                                 p.Add(Unveil(WrapKeywords(phrase, id, tbd)));
                             else
                                 p.Add(new XText(phrase));
-                            var e = XElement.Parse(string.Format("<MadCap:keyword  xmlns:MadCap=\"{0}\" term=\"{1}\"/>", MadCapURI, keyword));
+                            var e = XElement.Parse(string.Format("<MadCap:keyword  xmlns:MadCap=\"{0}\" term=\"{1}\"/>", MadCapURI, SecurityElement.Escape(keyword)));
                             p.Add(e);
                             p.Add(new XText(keyword));
                         }       
@@ -480,7 +482,7 @@ namespace AuthorItConverter
                 {
                     // String.Split never returns an empty array, so this branch cannot run with
                     // the current split.
-                    var node = XElement.Parse(string.Format("<MadCap:keyword  xmlns:MadCap=\"{0}\" term=\"{1}\">{1}</MadCap:keyword>", MadCapURI, keyword));
+                    var node = XElement.Parse(string.Format("<MadCap:keyword  xmlns:MadCap=\"{0}\" term=\"{1}\">{1}</MadCap:keyword>", MadCapURI, SecurityElement.Escape(keyword)));
                     p.Add(node);
                     p.Add(new XText(text));
                 }
@@ -545,8 +547,8 @@ namespace AuthorItConverter
                 enveloping = new List<string>();
             // This is the cycle guard. A variable already being expanded higher in the chain
             // yields no values, which stops infinite recursion when variables reference each
-            // other. The list is shared and never unwound, so a variable used twice in sibling
-            // positions also expands only once.
+            // other. The name leaves the list once it is expanded, so a variable used in sibling
+            // positions expands in each.
             if (enveloping.Contains(variableName))
                 return new string[] { };
             else
@@ -560,6 +562,7 @@ namespace AuthorItConverter
                     values.Add(alteredValue);
 
             }
+            enveloping.Remove(variableName);
             return values.ToArray();
         }
 
@@ -581,7 +584,7 @@ namespace AuthorItConverter
         }
 
         public string NormalizeVariableName(string text) {
-            var normalizedVariable = (from item in Values(mAuthorItDoc, "/ait:AuthorIT/ait:Objects/Variables/ait:Variable/ait:Name/text()")
+            var normalizedVariable = (from item in Values(mAuthorItDoc, "/ait:AuthorIT/ait:Variables/ait:Variable/ait:Name/text()")
             	where text.ToLower().Equals(item.ToLower())
                 select item);
             if (normalizedVariable.Count() <= 0)
@@ -597,7 +600,7 @@ namespace AuthorItConverter
         {
             if (applicable == null)
                 applicable = new List<string>();
-            var varValues = Values(mAuthorItDoc, "ait:Variables/ait:Variable[ait:Name = '{0}']/ait:Value|ait:Variables/ait:Variable[ait:Name = '{0}']/ait:ListOfValues/ait:Item");
+            var varValues = Values(mAuthorItDoc, string.Format("/ait:AuthorIT/ait:Variables/ait:Variable[ait:Name = '{0}']/ait:Value|/ait:AuthorIT/ait:Variables/ait:Variable[ait:Name = '{0}']/ait:ListOfValues/ait:Item", variable));
             foreach (string varValue in varValues)
                 foreach (var newVariable in ScrapeVariables(varValue))
                 {
@@ -635,10 +638,10 @@ namespace AuthorItConverter
                      : mOutputPaths.ContainsKey(idfrom) ? mOutputPaths[idfrom] : idfrom;
             var to = mOutputPaths.ContainsKey(idto) ? FixPathChars(mOutputPaths[idto]) : idto;
             var basedOn = Values(mAuthorItDoc, string.Format("/ait:AuthorIT/ait:Objects/ait:Topic[ait:Object/ait:ID/text() = '{0}']/ait:Object/ait:BasedOn", idto), log:true);
-            // basedOn.First() throws when the topic has no BasedOn value, and the arguments are
-            // evaluated before the call. Only snippets that are also in a table of contents, have
-            // a help context string, or derive from a glossary template are redirected here.
-            if ( IsId(idto) && IsSnippet(idto) && IsSnippitAlsoATopic(idto, basedOn.First()) )
+            // A topic with no BasedOn value passes null. Only snippets that are also in a table of
+            // contents, have a help context string, or derive from a glossary template are
+            // redirected here.
+            if ( IsId(idto) && IsSnippet(idto) && IsSnippitAlsoATopic(idto, basedOn.FirstOrDefault()) )
             {
                 var fids = Values(mAuthorItDoc, string.Format("/ait:AuthorIT/ait:Objects/ait:Topic[ait:Object/ait:ID/text() = '{0}']/ait:Object/ait:FolderID", idto), log:true);
                 if (snippet && (PathOption.HasFlag(PathGenerationOptions.FlatStyle) || PathOption.HasFlag(PathGenerationOptions.CondensedStyle)))

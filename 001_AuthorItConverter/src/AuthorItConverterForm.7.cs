@@ -77,7 +77,7 @@ namespace AuthorItConverter {
 			new String[]{"FontName","font-family",null,null,String.Format("\"{0}\",{1}","{0}",FONT_FALLBACKS)},
 			new String[]{"FontSize","font-size","0",null,null},
 			new String[]{"FontUnderline",null,null,null,"text-decoration: underline;"},
-			new String[]{"FontBold",null,null,null,"font-style: bold;"},
+			new String[]{"FontBold",null,null,null,"font-weight: bold;"},
 			new String[]{"FontSuperscript",null,null,null,String.Format("font-size: 50%;{0}"+
 				"	top: -0.5em;{0}"+
 				"	line-height: 0;{0}"+
@@ -249,10 +249,10 @@ namespace AuthorItConverter {
 			return rez;
 		}
 		/// <summary>
-		/// The encoder extension "*.PNG" loses its first two characters and is lower-cased to
-		/// "png".
+		/// The encoder's first extension, such as "*.JPG" of "*.JPG;*.JPEG;*.JPE;*.JFIF", loses its
+		/// first two characters and is lower-cased to "jpg".
 		/// </summary>
-		private String GetImageExtension(System.Drawing.Imaging.ImageFormat fmt) { return System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders().FirstOrDefault(x=>x.FormatID==fmt.Guid).FilenameExtension.Substring(2).ToLower(); }
+		private String GetImageExtension(System.Drawing.Imaging.ImageFormat fmt) { return System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders().FirstOrDefault(x=>x.FormatID==fmt.Guid).FilenameExtension.Split(';')[0].Substring(2).ToLower(); }
 		/// <summary>
 		/// In command mode with Progress verbosity, shows the phase and the next spinner mark on one
 		/// console line; a new phase starts a new line.

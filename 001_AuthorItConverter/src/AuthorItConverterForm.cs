@@ -224,7 +224,7 @@ namespace AuthorItConverter
             mTargetLocID = -1;
             mLogFile = null;
 
-            // Top-level files are deleted first and then each directory recursively. An
+            // Top-level files are deleted first and then each top-level directory recursively. An
             // IOException while removing directories is logged and the run carries on.
             if (mClearOutputFolder)
             {
@@ -232,7 +232,7 @@ namespace AuthorItConverter
                 {
                     File.Delete(fl);
                 }
-                var directories = Directory.EnumerateDirectories(RootFolder, "*", SearchOption.AllDirectories);
+                var directories = Directory.EnumerateDirectories(RootFolder, "*", SearchOption.TopDirectoryOnly);
                 try
                 {
                     foreach (var dir in directories)
@@ -335,11 +335,11 @@ namespace AuthorItConverter
                 mPauseButton.Enabled = false; 
             }));
 
-            // Each line of the hint file is "topicId,outputPath". Every queued topic must have an
-            // entry in mOutputPaths, or the lookup throws while the file is written.
+            // Each line of the hint file is "topicId,outputPath". A queued topic with no entry in
+            // mOutputPaths, such as one with no folder, was not written and gets no line.
             if (mCommandConfig != null && mCommandConfig.Hint)
             {
-                IEnumerable<string> hints = mOutputTopics.Select(item => item + "," + mOutputPaths[item]);
+                IEnumerable<string> hints = mOutputTopics.Where(item => mOutputPaths.ContainsKey(item)).Select(item => item + "," + mOutputPaths[item]);
                 using (StreamWriter hintWriter = new StreamWriter(File.Create(Path.Combine(RootFolder, "topics.hint"))))
                 {
                     hintWriter.Write(string.Join(Environment.NewLine, hints));
@@ -574,7 +574,7 @@ namespace AuthorItConverter
             {
                 if (HasLocID(entry) && !IsTargetLocID(entry))
                 {
-                    return;
+                    continue;
                 }
                 // mIndexRelations maps each resolved keyword path to the IDs of the topics it
                 // targets. A target is queued at most once per path.

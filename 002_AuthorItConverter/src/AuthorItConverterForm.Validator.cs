@@ -143,6 +143,9 @@ namespace AuthorItConverter
                             // abort the remaining topics.
                             task.ContinueWith(t => //iterate the topics
                             {
+                                // A failure to gather the files or load the source ends the run
+                                // with its error instead of an empty report.
+                                t.GetAwaiter().GetResult();
                                 ParallelLoopResult loop = new ParallelLoopResult();
                                 try
                                 {
@@ -152,7 +155,7 @@ namespace AuthorItConverter
                                         {
                                             ValidateTopic(topic);
                                         }
-                                        catch (AggregateException)
+                                        catch (Exception)
                                         { }
                                     }
                                     );
@@ -163,7 +166,7 @@ namespace AuthorItConverter
                                 {
                                     Thread.Sleep(30);
                                 }
-                            }).Wait();
+                            }).GetAwaiter().GetResult();
                         }
                     }
                 }
@@ -233,13 +236,13 @@ namespace AuthorItConverter
                     {
                         char[] shortPathName = new char[1024];
                         // The short 8.3 form is loaded so long paths still open; if no short name
-                        // comes back, the document stays empty.
+                        // comes back, the document stays empty. The report keeps the real name.
                         uint num1 = AuthorItConverterForm.GetShortPathName(target_url, shortPathName, shortPathName.Length);
                         if (num1 > 0)
                         {
-                            target_url = new string(shortPathName);
-                            target_url = target_url.Substring(0, (int)num1);
-                            result.Load(target_url);
+                            string short_url = new string(shortPathName);
+                            short_url = short_url.Substring(0, (int)num1);
+                            result.Load(short_url);
                         }
                     }
                     catch (XmlException)

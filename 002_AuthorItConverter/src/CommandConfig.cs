@@ -21,23 +21,25 @@ namespace AuthorItConverter
         /// A single character after "Option" is allowed between the switch and its flag, so
         /// "/Option Flat" matches but two spaces do not.
         /// </summary>
-        protected static Regex OptionRegex { get; } = new Regex(@"(?<OptionSequence>(?<OptionOption>[/-][Oo]ption[\s+](?<PathFlag>([Aa]uthor[Ii][Tt]|[Ff]lat|[Cc]ondensed))))");
+        protected static Regex OptionRegex { get; } = new Regex(@"(?<OptionSequence>(?<OptionOption>(?<!\S)[/-][Oo]ption[\s+](?<PathFlag>([Aa]uthor[Ii][Tt]|[Ff]lat|[Cc]ondensed))))");
 
         /// <summary>
         /// The "?" alternative sits outside the switch prefix, so any question mark anywhere in the
-        /// joined arguments, even inside a path, requests usage.
+        /// joined arguments, even inside a path, requests usage. A switch starts the text or follows
+        /// a space, so "-help" or "/Clean" inside a path is no switch.
         /// </summary>
-        protected static Regex HelpRegex { get; } = new Regex(@"(?<Help>(?<Usage>[/-]([Hh]elp)|(\?)))");
+        protected static Regex HelpRegex { get; } = new Regex(@"(?<Help>(?<Usage>(?<!\S)[/-]([Hh]elp)|(\?)))");
 
         /// <summary>
-        /// Book names stop at the first character outside this set, so a following "/Verbosity"
-        /// ends the name while spaces inside it are kept.
+        /// Book names stop at the first character outside this set, or at a space before a "/" or
+        /// "-" switch, so a following "/Verbosity" or "-Verbosity" ends the name while spaces inside
+        /// it are kept.
         /// </summary>
-        protected static Regex BookRegex { get; } = new Regex(@"(?<BookSequence>(?<BookOption>[/-][Bb]ook)[\s]+(?<Book>[\w \-;\&\.]+))");
+        protected static Regex BookRegex { get; } = new Regex(@"(?<BookSequence>(?<BookOption>(?<!\S)[/-][Bb]ook)[\s]+(?<Book>(?:[\w\-;\&\.]| (?![/-]\w))+))");
 
-        protected static Regex CleanRegex { get; } = new Regex(@"(?<Clean> {0,1}[/-][Cc]lean)");
+        protected static Regex CleanRegex { get; } = new Regex(@"(?<Clean> {0,1}(?<!\S)[/-][Cc]lean)");
 
-        protected static Regex ValidateRegex { get; } = new Regex(@"((?<Validate> {0,1}[/-][Vv]alidate)|(?<Hint> {0,1}[/-][Hh]int))");
+        protected static Regex ValidateRegex { get; } = new Regex(@"((?<Validate> {0,1}(?<!\S)[/-][Vv]alidate)|(?<Hint> {0,1}(?<!\S)[/-][Hh]int))");
 
         /// <summary>
         /// Unlike the other patterns this one builds a new Regex on every read.
@@ -46,7 +48,7 @@ namespace AuthorItConverter
         {
             get
             {
-                return new Regex(@"(?<VerbositySequence>(?<VerbosityOption>[/-][Vv]erbosity)[\s]+(?<VerbosityFlag>([Mm]inimal|[Pp]rogress|[Ll]og|[Aa]ll)))");
+                return new Regex(@"(?<VerbositySequence>(?<VerbosityOption>(?<!\S)[/-][Vv]erbosity)[\s]+(?<VerbosityFlag>([Mm]inimal|[Pp]rogress|[Ll]og|[Aa]ll)))");
             }
         }
 
@@ -95,10 +97,10 @@ namespace AuthorItConverter
             GroupCollection bookGroup = book.Groups;
             GroupCollection cleanGroup = clean.Groups;
             GroupCollection verbosityGroup = verbosity.Groups;
-            GroupCollection validateGroup = validate.Groups;
-            // Validate and Hint share one pattern, so both flags are read from the same match;
-            // only the first of the two switches found is reported.
-            GroupCollection hintGroup = validate.Groups;
+            GroupCollection validateGroup = (validate.Groups["Validate"].Success ? validate : validate.NextMatch()).Groups;
+            // Validate and Hint share one pattern, so a flag that the first match lacks is read
+            // from the next one.
+            GroupCollection hintGroup = (validate.Groups["Hint"].Success ? validate : validate.NextMatch()).Groups;
             if (!string.IsNullOrEmpty(helpGroup?["Usage"]?.Value) || string.IsNullOrEmpty(inputGroup?["InputFile"]?.Value))
             {
                 return command;

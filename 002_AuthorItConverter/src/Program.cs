@@ -44,12 +44,12 @@ namespace AuthorItConverter
                 {
                     if (System.IO.Directory.Exists(command.OutputFolder))
                     {
-                        // The pattern is not anchored, so any reply containing a "y", such as
-                        // "okay", counts as yes.
-                        Regex yesFinder = new Regex(@"(?<Yes>[Yy]([Ee][Ss]){0,1})");
+                        // Only a whole reply of "y" or "yes", in any case, counts as yes; no reply
+                        // at all, as from a closed input, counts as no.
+                        Regex yesFinder = new Regex(@"^\s*(?<Yes>[Yy]([Ee][Ss]){0,1})\s*$");
                         Console.WriteLine("Output folder exists, do you want to clean it ([Y]es/[N]o)?");
                         string response = Console.ReadLine();
-                        Match yesMatch = yesFinder.Match(response);
+                        Match yesMatch = yesFinder.Match(response ?? string.Empty);
                         if (yesMatch.Groups["Yes"].Success)
                         {
                             command.Clean = true;

@@ -64,7 +64,7 @@ namespace AuthorItConverter.Tests
         {
             var set = Load("Project", "VariableSets", "Variables.flvar");
             Assert.Equal("CatapultVariableSet", set.Name);
-            Assert.Equal(new[] { "ProductName=Widget Maker", "Edition=Home" },
+            Assert.Equal(new[] { "ProductName=Widget Maker", "Edition=Home", "Kit=<Case> with <Tools>", "Case=<ProductName> case", "Tools=<ProductName> tools" },
                          set.Elements("Variable").Select(v => v.Attribute("Name").Value + "=" + v.Value));
         }
     }

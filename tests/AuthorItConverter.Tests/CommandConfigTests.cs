@@ -41,6 +41,13 @@ namespace AuthorItConverter.Tests
             Assert.Equal("/data/out", command.OutputFolder);
             Assert.True(command.Clean);
             Assert.Equal(PathOptions.Flat, command.PathOptions);
+
+            // A switch's name inside a path is no switch, and a book name ends before a "-" switch.
+            command = CommandConfig.Parse(new[] { "/Input", "/data/how-to-help/clean/guide.xml", "-Book", "Admin Guide", "-Verbosity", "Log" });
+            Assert.False(command.ShowUsage);
+            Assert.False(command.Clean);
+            Assert.Equal("Admin Guide", command.Book);
+            Assert.Equal(Verbosity.Log, command.Verbosity);
         }
     }
 }

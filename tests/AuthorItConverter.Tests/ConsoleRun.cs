@@ -30,13 +30,13 @@ namespace AuthorItConverter.Tests
                 process.StandardInput.Write(input);
                 process.StandardInput.Close();
                 var error = process.StandardError.ReadToEndAsync();
-                string output = process.StandardOutput.ReadToEnd();
+                var output = process.StandardOutput.ReadToEndAsync();
                 if (!process.WaitForExit(300000))
                 {
                     process.Kill();
                     throw new TimeoutException(arguments);
                 }
-                return (process.ExitCode, output + error.Result);
+                return (process.ExitCode, output.Result + error.Result);
             }
         }
     }

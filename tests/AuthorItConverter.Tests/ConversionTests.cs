@@ -87,38 +87,51 @@ namespace AuthorItConverter.Tests
         public void LogFileEndsWithTheLastLoggedLine()
         {
             var (folder, _, output) = converted.Run("/Book Admin Guide /Verbosity Log");
-            string last = output.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Last();
+            // The last log line; X may add a warning of its own on the error output.
+            string last = output.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Last(l => l.Contains(" : "));
             Assert.EndsWith(" : " + last, File.ReadAllLines(Path.Combine(folder, "AuthorItConverter.log")).Last());
         }
 
         [Fact]
         public void AFileOfAnotherLocaleIsSkippedWithoutWaitingForItsThread()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "aic-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            try
+            var (folder, _, output) = converted.Run((export, ait) =>
             {
-                XDocument export = XDocument.Load(Converted.Export);
-                XNamespace ait = export.Root.Name.Namespace;
-                XElement file = export.Descendants(ait + "File").Single();
+                XElement file = export.Descendants(ait + "File").First();
                 file.Element(ait + "Object").Add(new XElement(ait + "LocID", 1));
                 XElement other = new XElement(file);
                 other.Element(ait + "Object").SetElementValue(ait + "ID", 401);
                 other.Element(ait + "Object").SetElementValue(ait + "LocID", 2);
                 other.SetElementValue(ait + "PrintFilename", "logo2.png");
                 file.AddAfterSelf(other);
-                export.Save(Path.Combine(dir, "Guide.xml"));
+            }, "/Verbosity Log");
+            Assert.Equal(new[] { "Image.bmp", "logo.png" },
+                         Directory.GetFiles(Path.Combine(folder, "Content", "Guide", "Images")).Select(Path.GetFileName).OrderBy(f => f));
+            Assert.Contains("Info : Converting variables", output);
+            Assert.DoesNotContain("Cancelling remaining threads.", output);
+        }
 
-                var (_, output) = ConsoleRun.Run($"/Input \"{Path.Combine(dir, "Guide.xml")}\" /Output \"{Path.Combine(dir, "out")}\" /Clean /Verbosity Log");
-                Assert.Equal(new[] { "logo.png" },
-                             Directory.GetFiles(Path.Combine(dir, "out", "Content", "Guide", "Images")).Select(Path.GetFileName));
-                Assert.Contains("Info : Converting variables", output);
-                Assert.DoesNotContain("Cancelling remaining threads.", output);
-            }
-            finally
+        [Fact]
+        public void ATopicWithNoFolderIsLoggedAndTheRestConverts()
+        {
+            // A glossary term in the book, with no folder and so no page.
+            var (folder, code, output) = converted.Run((export, ait) =>
             {
-                Directory.Delete(dir, true);
-            }
+                export.Descendants(ait + "Topic").First().AddBeforeSelf(new XElement(ait + "Topic",
+                    new XElement(ait + "Object", new XElement(ait + "ID", 205), new XElement(ait + "BasedOn", 220)),
+                    new XElement(ait + "Headings", new XElement(ait + "All", "Gadget")),
+                    new XElement(ait + "Text", new XElement(ait + "p", new XAttribute("id", 10), "A bigger part."))));
+                export.Descendants(ait + "Node").First(n => (string)n.Attribute("id") == "221").AddAfterSelf(new XElement(ait + "Node", new XAttribute("id", 205)));
+            }, "/Hint /Verbosity Log");
+            Assert.Equal(255, code);
+            Assert.Equal(new[] { "Error : Could not find topic (205)." },
+                         output.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("Error")));
+            Assert.Contains("Info : Converting variables", output);
+            Assert.Equal(new[] { "200", "201", "203", "210", "221", "230" },
+                         File.ReadAllLines(Path.Combine(folder, "topics.hint")).Select(l => l.Split(',')[0]).OrderBy(id => id));
+            string glossary = Converted.Read(folder, "Project", "Glossaries", "Glossary.flglo");
+            Assert.Contains("Widget", glossary);
+            Assert.DoesNotContain("Gadget", glossary);
         }
 
         [Fact]
@@ -142,6 +155,17 @@ namespace AuthorItConverter.Tests
                 Assert.Equal(0, code);
                 Assert.Contains("do you want to clean it", output);
                 Assert.True(File.Exists(marker));
+
+                // Yes empties the folder, nested folders and all, before converting again.
+                string[] stale = { Path.Combine(dir, "Guide", "Content", "stale.txt"), Path.Combine(dir, "Guide", "Project", "stale.txt") };
+                foreach (string file in stale)
+                {
+                    File.WriteAllText(file, "stale");
+                }
+                (code, output) = ConsoleRun.Run($"/Input \"{export}\" /Verbosity Log", "yes\n");
+                Assert.Equal(255, code);
+                Assert.False(File.Exists(marker) || stale.Any(File.Exists), output);
+                Assert.True(File.Exists(Path.Combine(dir, "Guide", "Guide.flprj")));
             }
             finally
             {

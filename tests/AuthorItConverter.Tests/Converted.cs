@@ -33,6 +33,19 @@ namespace AuthorItConverter.Tests
             })).Value;
         }
 
+        /// <summary>Converts a changed copy of the export, saved as Guide.xml beside the project folder.</summary>
+        public (string Folder, int Code, string Output) Run(Action<XDocument, XNamespace> change, string options)
+        {
+            string dir = Path.Combine(root, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            XDocument export = XDocument.Load(Export);
+            change(export, export.Root.Name.Namespace);
+            export.Save(Path.Combine(dir, "Guide.xml"));
+            string folder = Path.Combine(dir, "out");
+            var (code, output) = ConsoleRun.Run($"/Input \"{Path.Combine(dir, "Guide.xml")}\" /Output \"{folder}\" /Clean {options}");
+            return (folder, code, output);
+        }
+
         public static XNamespace MadCap { get; } = "http://www.madcapsoftware.com/Schemas/MadCap.xsd";
 
         public static XElement Load(string folder, params string[] parts)

@@ -80,6 +80,8 @@ namespace AuthorItConverter.Tests
             Assert.Equal("8", img.Attribute("height").Value);
             var png = File.ReadAllBytes(Path.Combine(folder, "Content", "Guide", "Images", "logo.png"));
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4));
+            // A picture with no name is named after its format.
+            Assert.Equal(new[] { (byte)'B', (byte)'M' }, File.ReadAllBytes(Path.Combine(folder, "Content", "Guide", "Images", "Image.bmp")).Take(2));
             // A link with no target links back to its own topic.
             Assert.Equal("", Body("Basics", "Getting Started.htm").Descendants("a").Single().Attribute("href").Value);
         }
@@ -90,6 +92,8 @@ namespace AuthorItConverter.Tests
             var html = Converted.Load(folder, "Content", "Guide", "<ProductName> Guide.htm");
             Assert.Equal("Widget Maker Guide", html.Element("head").Element("title").Value);
             Assert.Equal("Widget Maker Guide", html.Element("body").Element("h1").Value);
+            // Two variables in one value that both use a third.
+            Assert.Equal("About the Widget Maker case with Widget Maker tools", Body("Basics", "About the <Kit>.htm").Element("h1").Value);
             var p = Body("Basics", "Welcome.htm").Element("p");
             Assert.Equal("Variables.ProductName", p.Element(MadCap + "variable").Attribute("name").Value);
             Assert.Equal("Welcome to .", p.Value);
@@ -104,6 +108,7 @@ namespace AuthorItConverter.Tests
                                  "Remember: ", "This goes ", "nowhere", ".", "Cell text" },
                          body.DescendantNodes().OfType<XText>().Select(t => t.Value).Where(t => t.Trim().Length > 0));
             Assert.Equal("Cell text", body.Element("table").Element("tr").Element("td").Value);
+            Assert.Equal("parts & pieces", Body("Basics", "About the <Kit>.htm").Element("h1").Element(MadCap + "keyword").Attribute("term").Value);
         }
 
         [Fact]

@@ -14,9 +14,9 @@ namespace AuthorItConverter.Tests
             this.converted = converted;
         }
 
-        static string[] Validate(string folder)
+        static string[] Validate(string folder, string export = null)
         {
-            var (code, output) = ConsoleRun.Run($"/Input \"{Converted.Export}\" /Output \"{folder}\" /Validate");
+            var (code, output) = ConsoleRun.Run($"/Input \"{export ?? Converted.Export}\" /Output \"{folder}\" /Validate");
             Assert.True(code == 0, output);
             return File.ReadAllLines(Path.Combine(folder, "Validation.log"));
         }
@@ -41,6 +41,16 @@ namespace AuthorItConverter.Tests
         }
 
         [Fact]
+        public void ATopicThatCannotBeLoadedLeavesTheOthersChecked()
+        {
+            // The page of a heading with an accent is not found again under its short name here.
+            string folder = converted.Run((export, ait) => export.Descendants(ait + "All").Single(a => a.Value == "Widget").Value = "Widgét", "/Hint /Verbosity Minimal").Folder;
+            string welcome = Path.Combine(folder, "Content", "Guide", "Basics", "Welcome.htm");
+            File.WriteAllText(welcome, File.ReadAllText(welcome).Replace("First item", ""));
+            Assert.Equal(new[] { "[200] : Welcome.htm : DroppedText:1,ShiftedText:3" }, Validate(folder, Path.Combine(Path.GetDirectoryName(folder), "Guide.xml")));
+        }
+
+        [Fact]
         public void MissingExportOrProjectEndsWithAnError()
         {
             string missing = Path.Combine(Path.GetTempPath(), "aic-missing", "guide.xml");
@@ -50,6 +60,13 @@ namespace AuthorItConverter.Tests
             (code, output) = ConsoleRun.Run($"/Input \"{Converted.Export}\" /Output \"{Path.GetDirectoryName(missing)}\" /Validate");
             Assert.Equal(255, code);
             Assert.Contains($"Could not find '{Path.GetDirectoryName(missing)}'.", output);
+            // A broken export is an error too, not an empty report.
+            string folder = converted.Run().Folder;
+            string broken = Path.Combine(folder, "broken.xml");
+            File.WriteAllText(broken, File.ReadAllText(Converted.Export).Substring(0, 500));
+            (code, output) = ConsoleRun.Run($"/Input \"{broken}\" /Output \"{folder}\" /Validate");
+            Assert.Equal(255, code);
+            Assert.Contains("Unexpected end of file", output);
         }
     }
 }
