@@ -131,8 +131,8 @@ namespace AuthorItConverter
                     }
                     catch (Exception er)
                     {
-                        // An error outside the transform's own handler, such as a topic with no id,
-                        // still gives back the slot and the thread's entry.
+                        // An error outside the transform's own handler still gives back the slot
+                        // and the thread's entry, so later topics do not wait for it.
                         Log(er);
                         mAffinity.Release();
                         Thread temp;
