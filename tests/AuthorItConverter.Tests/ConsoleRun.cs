@@ -13,7 +13,7 @@ namespace AuthorItConverter.Tests
 
         public static string Repo { get; } = Path.GetFullPath(Path.Combine(TestDir, "..", "..", "..", "..", ".."));
 
-        public static string Program { get; } = Path.Combine(Repo, "002_AuthorItConverter", "bin",
+        public static string Program { get; } = Path.Combine(Repo, "Console.AuthorItConverter", "bin",
             Path.GetFileName(Path.GetDirectoryName(TestDir)), "net48", "Console.AuthorItConverter.exe");
 
         public static (int Code, string Output) Run(string arguments, string input = "")
