@@ -243,10 +243,10 @@ namespace AuthorItConverter {
 		/// The array has one slot per matching node, so a query with no matches returns an empty
 		/// array.
 		/// </summary>
-		public static String[] Values(XmlNode db,String xpath,XmlNamespaceManager resolver) {
-			XmlNodeList db2 = db.SelectNodes(xpath,resolver); String[] rez = new String[db2.Count]; Int32 i = 0;
-			foreach(XmlNode entry in db2) rez[i++] = entry.InnerText??entry.Value;
-			return rez;
+		public static String[] Values(XmlNode node,String xpath,XmlNamespaceManager resolver) {
+			XmlNodeList nodes = node.SelectNodes(xpath,resolver); String[] values = new String[nodes.Count]; Int32 i = 0;
+			foreach(XmlNode entry in nodes) values[i++] = entry.InnerText??entry.Value;
+			return values;
 		}
 		/// <summary>
 		/// The encoder's first extension, such as "*.JPG" of "*.JPG;*.JPEG;*.JPE;*.JFIF", loses its

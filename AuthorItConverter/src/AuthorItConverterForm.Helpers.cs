@@ -175,7 +175,7 @@ namespace AuthorItConverter
             return mAuthorItDoc.SelectNodes(string.Format("/ait:AuthorIT/ait:Objects/ait:Topic/ait:Text//ait:tref[@id='{0}']", id), Resolver).Count > 0;
         }
 
-        private bool IsSnippitAlsoATopic(string id, string basedOn)
+        private bool IsSnippetAlsoATopic(string id, string basedOn)
         {
             var bookNodes = mAuthorItDoc.SelectNodes(string.Format("/ait:AuthorIT/ait:Objects/ait:Book/ait:ContentsNodes//ait:Node[@id='{0}']", id), Resolver);
             var helpcontextString = Values(mAuthorItDoc, string.Format("/ait:AuthorIT/ait:Objects/ait:Topic[ait:Object/ait:ID/text() ='{0}']/ait:HelpContextString", id), log:true);
@@ -409,10 +409,10 @@ namespace AuthorItConverter
 
         public XPathNodeIterator GetKeywordNodes()
         {
-            var kea = new XElement("p");
+            var wrapper = new XElement("p");
             foreach (var keyword in GetKeywords(GetCurrentTopicID()))
-                kea.Add(XElement.Parse(string.Format("<MadCap:keyword  xmlns:MadCap=\"{0}\" term=\"{1}\"/>", MadCapURI, SecurityElement.Escape(keyword))));
-            var navigator = CreateIterator(kea, "child::node()", new string[][] { new string[] { "MadCap", MadCapURI } });
+                wrapper.Add(XElement.Parse(string.Format("<MadCap:keyword  xmlns:MadCap=\"{0}\" term=\"{1}\"/>", MadCapURI, SecurityElement.Escape(keyword))));
+            var navigator = CreateIterator(wrapper, "child::node()", new string[][] { new string[] { "MadCap", MadCapURI } });
             // The flag is set even when the topic has no keywords, which lets callers know
             // emission was attempted for this topic.
             mHasEmittedKeywords = true;
@@ -438,16 +438,16 @@ namespace AuthorItConverter
         }
 
         /// <summary>
-        /// tbd must not be null despite its default, because Count is read at once. Each recursion
-        /// pops one keyword, so the stack is shared and consumed across all phrases. A keyword
-        /// popped while handling an earlier phrase is not available for later phrases.
+        /// keywords must not be null despite its default, because Count is read at once. Each
+        /// recursion pops one keyword, so the stack is shared and consumed across all phrases. A
+        /// keyword popped while handling an earlier phrase is not available for later phrases.
         /// </summary>
-        private XPathNodeIterator WrapKeywords(string text, string id, Stack<string> tbd = null)
+        private XPathNodeIterator WrapKeywords(string text, string id, Stack<string> keywords = null)
         {
             var p = new XElement("p");
-            if (tbd.Count > 0)
+            if (keywords.Count > 0)
             {
-                var keyword = tbd.Pop();
+                var keyword = keywords.Pop();
                 // Splitting "a K b K c" on K gives ["a ", " b ", " c"]. Every piece but the last
                 // is followed by an empty keyword marker plus the keyword text, which rebuilds the
                 // original sentence with markers in place.
@@ -462,14 +462,14 @@ namespace AuthorItConverter
                         if (index++ == (splat.Length - 1))
                         {
                             if (HasKeywords(phrase, id))
-                                p.Add(Unveil(WrapKeywords(phrase, id, tbd)));
+                                p.Add(Unveil(WrapKeywords(phrase, id, keywords)));
                             else
                                 p.Add(new XText(phrase));
                         }
                         else
                         {
                             if (HasKeywords(phrase, id))
-                                p.Add(Unveil(WrapKeywords(phrase, id, tbd)));
+                                p.Add(Unveil(WrapKeywords(phrase, id, keywords)));
                             else
                                 p.Add(new XText(phrase));
                             var e = XElement.Parse(string.Format("<MadCap:keyword  xmlns:MadCap=\"{0}\" term=\"{1}\"/>", MadCapURI, SecurityElement.Escape(keyword)));
@@ -618,15 +618,15 @@ namespace AuthorItConverter
             return mAuthorItDoc.CreateNavigator().Select(sel, Resolver);
         }
 
-        private XPathNodeIterator CreateIterator(XNode who, string sel, string[][] ns = null)
+        private XPathNodeIterator CreateIterator(XNode node, string sel, string[][] ns = null)
         {
-            var xmlString = who.ToString();
+            var xmlString = node.ToString();
             var reader = XmlReader.Create(new StringReader(xmlString));
             var namespaceManager = new XmlNamespaceManager(reader.NameTable);
             if (ns != null)
                 foreach (var nss in ns)
                     namespaceManager.AddNamespace(nss[0], nss[1]);
-            return who.CreateNavigator(reader.NameTable).Select(sel, namespaceManager);
+            return node.CreateNavigator(reader.NameTable).Select(sel, namespaceManager);
         }
 
         public string RelativePath(string idfrom, string idto, bool snippet)
@@ -641,7 +641,7 @@ namespace AuthorItConverter
             // A topic with no BasedOn value passes null. Only snippets that are also in a table of
             // contents, have a help context string, or derive from a glossary template are
             // redirected here.
-            if ( IsId(idto) && IsSnippet(idto) && IsSnippitAlsoATopic(idto, basedOn.FirstOrDefault()) )
+            if ( IsId(idto) && IsSnippet(idto) && IsSnippetAlsoATopic(idto, basedOn.FirstOrDefault()) )
             {
                 var fids = Values(mAuthorItDoc, string.Format("/ait:AuthorIT/ait:Objects/ait:Topic[ait:Object/ait:ID/text() = '{0}']/ait:Object/ait:FolderID", idto), log:true);
                 if (snippet && (PathOption.HasFlag(PathGenerationOptions.FlatStyle) || PathOption.HasFlag(PathGenerationOptions.CondensedStyle)))
@@ -672,25 +672,18 @@ namespace AuthorItConverter
             return RelativePath(idfrom, idto, false);
         }
 
-        private string[] Values(XmlNode db, string xpath, string ns = "ait", bool log = true)
+        private string[] Values(XmlNode node, string xpath, string ns = "ait", bool log = true)
         {
-            // Only a node that is not an XmlDocument goes through the lookup; a document passed
-            // here falls straight through and always returns an empty array. Lookup errors are
-            // logged only when log is true and never propagate, so callers that call First() on
-            // the result will throw if nothing matched.
-            if (!(db is XmlDocument))
-                if (db.OwnerDocument != null)
-                {
-                    var document = db.OwnerDocument;
-                }
-                try
-                {
-                    return Values(db, xpath, Resolver);
-                } catch (Exception ex)
-                {
-                    if (log)
-                        Log(ex);
-                }
+            // Lookup errors are logged only when log is true and never propagate, so callers that
+            // call First() on the result will throw if nothing matched.
+            try
+            {
+                return Values(node, xpath, Resolver);
+            } catch (Exception ex)
+            {
+                if (log)
+                    Log(ex);
+            }
             return new string[]{};
         }
 

@@ -200,9 +200,9 @@ namespace AuthorItConverter
 								doc.Add(temp);
 							}
 						}
-						catch (XmlException propogate)
+						catch (XmlException ex)
 						{
-							Log(propogate);
+							Log(ex);
 						}
 					}
 					else

@@ -83,7 +83,7 @@ namespace AuthorItConverter
                                 // goes out as an .htm topic under its title, and its path is stored in
                                 // mAlternateTopicPaths. Then it goes out again at its usual output
                                 // path below.
-                                if (IsSnippitAlsoATopic(ids.First(), bases.FirstOrDefault()))
+                                if (IsSnippetAlsoATopic(ids.First(), bases.FirstOrDefault()))
                                 {
                                     // With FlatStyle every such topic lands in RootFolder\Content.
                                     // Otherwise it follows the source folder.
@@ -97,11 +97,11 @@ namespace AuthorItConverter
                                     mCurrentTopicPaths[Thread.CurrentThread.ManagedThreadId] = fullPath;
                                     Transform(xpni, fullPath, null, ConformanceLevel.Document);
                                 }
-                                var xslts = new Dictionary<string, string>();
+                                var parameters = new Dictionary<string, string>();
                                 // Passed to the stylesheet as the lowercase strings "true" or "false".
-                                xslts["is_snippet"] = IsSnippet(ids.First()).ToString().ToLower();
+                                parameters["is_snippet"] = IsSnippet(ids.First()).ToString().ToLower();
                                 mCurrentTopicPaths[Thread.CurrentThread.ManagedThreadId] = FixPathChars(mOutputPaths[ids.First()]);
-                                Transform(xpni, FixPathChars(mOutputPaths[ids.First()]), xslts, ConformanceLevel.Document);
+                                Transform(xpni, FixPathChars(mOutputPaths[ids.First()]), parameters, ConformanceLevel.Document);
                             }
                             catch (Exception er)
                             {
@@ -165,7 +165,7 @@ namespace AuthorItConverter
             };
 
 
-            var xslts = new Dictionary<string, string>();
+            var parameters = new Dictionary<string, string>();
             foreach (var platform in platforms)
             { 
                 string[] booleans = Values(realized, string.Format("//ait:{0}",platform[0]));
@@ -183,7 +183,7 @@ namespace AuthorItConverter
                 var outloc_xpni = new XPathDocument(new MemoryStream(Encoding.UTF8.GetBytes(xpni.Current.OuterXml))).CreateNavigator().Select("//ait:ContentsNodes", Resolver);
                 // toc_path is set on the first platform only. The TOC file is therefore written
                 // once, and both targets point at it.
-                if (!xslts.ContainsKey("toc_path") && outloc_xpni != null && outloc_xpni.Count > 0)
+                if (!parameters.ContainsKey("toc_path") && outloc_xpni != null && outloc_xpni.Count > 0)
                 {
                     outloc = string.Format(outloc, string.Empty);
                     var tocfolder = Path.Combine(RootFolder, "Project", "TOCs");
@@ -192,7 +192,7 @@ namespace AuthorItConverter
                     // The path is made relative to a project file in RootFolder and given a
                     // leading "/". The project file does not need to exist; it only anchors
                     // RelativePath.
-                    xslts["toc_path"] = string.Join(string.Empty, new string[] { "/", RelativePath(Path.Combine(RootFolder, "bogus.flprj"), tocpath) });
+                    parameters["toc_path"] = string.Join(string.Empty, new string[] { "/", RelativePath(Path.Combine(RootFolder, "bogus.flprj"), tocpath) });
                     if (outloc_xpni != null && outloc_xpni.Count > 0)
                     {
                         outloc_xpni.MoveNext();
@@ -207,7 +207,7 @@ namespace AuthorItConverter
                 }
                 output = string.Format(output, platform[3]);
 
-                xslts["target_type"] = platform[2];
+                parameters["target_type"] = platform[2];
                 if (!Directory.Exists(folder))
                 {
                     Directory.CreateDirectory(folder);
@@ -243,7 +243,7 @@ namespace AuthorItConverter
                     }
                 }
 
-                Transform(xpni, output, xslts, ConformanceLevel.Document);
+                Transform(xpni, output, parameters, ConformanceLevel.Document);
             }
         }
 
@@ -331,8 +331,8 @@ namespace AuthorItConverter
             string[] ids = Values(realized, "//ait:ID");
 
             string gPrefix = GetTopicTitle(ids.First());
-            var xslts = new Dictionary<string, string>();
-            xslts["glossaryPrefix"] = gPrefix;
+            var parameters = new Dictionary<string, string>();
+            parameters["glossaryPrefix"] = gPrefix;
 
             string gfolderPath = Path.Combine(RootFolder, "Project", "Glossaries");
             if (!Directory.Exists(gfolderPath))
@@ -342,7 +342,7 @@ namespace AuthorItConverter
 
             if (mOutputPaths.ContainsKey(ids.First()))
             {
-                Transform(xpni, mOutputPaths[ids.First()], xslts, ConformanceLevel.Document);
+                Transform(xpni, mOutputPaths[ids.First()], parameters, ConformanceLevel.Document);
             }
             else
             {

@@ -237,11 +237,11 @@ namespace AuthorItConverter
                         char[] shortPathName = new char[1024];
                         // The short 8.3 form is loaded so long paths still open; if no short name
                         // comes back, the document stays empty. The report keeps the real name.
-                        uint num1 = AuthorItConverterForm.GetShortPathName(target_url, shortPathName, shortPathName.Length);
-                        if (num1 > 0)
+                        uint length = AuthorItConverterForm.GetShortPathName(target_url, shortPathName, shortPathName.Length);
+                        if (length > 0)
                         {
                             string short_url = new string(shortPathName);
-                            short_url = short_url.Substring(0, (int)num1);
+                            short_url = short_url.Substring(0, (int)length);
                             result.Load(short_url);
                         }
                     }
