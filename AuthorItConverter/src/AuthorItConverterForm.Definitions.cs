@@ -39,7 +39,7 @@ namespace AuthorItConverter {
 			/// <param name="ofObjectToReturn">The sent object type that is to be realized.</param>
 			/// <returns>The requested <see cref="Stream"/> is <paramref name="absoluteUri"/> has the <see cref="Uri.Scheme"/> of <c>aic</c>, otherwise <c>null</c>.</returns>
 			public override Object GetEntity(Uri absoluteUri,String role,Type ofObjectToReturn) {
-				return absoluteUri.Scheme == "aic" ? GetType().Assembly.GetManifestResourceStream(absoluteUri.ToString().Replace("aic://x/","AuthorItConverter.").Replace("/",String.Empty)) : (Object)base.GetEntity(absoluteUri,role,ofObjectToReturn);
+				return absoluteUri.Scheme == "aic" ? GetType().Assembly.GetManifestResourceStream(absoluteUri.ToString().Replace("aic://x/","AuthorItConverter.").Replace("/",String.Empty)) : base.GetEntity(absoluteUri,role,ofObjectToReturn);
 			}
 		}
 		/// <summary>
@@ -218,7 +218,6 @@ namespace AuthorItConverter {
 		/// A concurrent dictionary, so threads can add or remove entries without a separate lock.
 		/// </summary>
 		private static ConcurrentDictionary<Int32,Thread> ActiveThreads { get; } = new ConcurrentDictionary<Int32, Thread>();
-		private static Dictionary<String,XslCompiledTransform> Transforms = new Dictionary<String, XslCompiledTransform>();
 		protected class BookItem {
 			public Int32 Id { get; set; }
 			public String Title { get; set; }

@@ -114,7 +114,7 @@ namespace AuthorItConverter
             if (InvokeRequired)
                 Invoke(invoke);
             else
-                invoke.DynamicInvoke((object[])null);
+                invoke.DynamicInvoke(null);
         }
 
         private bool HasVariable(string data)
@@ -227,7 +227,6 @@ namespace AuthorItConverter
 
         private bool IsInBook(int book, XmlNode obj)
         {
-            var id = Values(obj, string.Format("ait:{0}/ait:Object/ait:ID|ait:Object/ait:ID", obj is XmlDocument ? (obj as XmlDocument).DocumentElement.Name : (obj as XmlElement).Name));
             var books = mAuthorItDoc.SelectNodes(string.Format("/ait:AuthorIT/ait:Objects/ait:Book[ait:Object/ait:ID/text() = '{0}']", book), Resolver);
             return books.Count>0 && IsInBook(books[0], obj);
         }

@@ -743,7 +743,6 @@ namespace AuthorItConverter {
         }
 
         string[] embeddedPicture = Values(doc, "//ait:EmbeddedPicture", "ait", true);
-        Values(doc, "//ait:EmbeddedPictureExt", "ait", true);
         string[] ids = Values(doc, "//ait:ID", "ait", true);
         string[] folders = Values(doc, "//ait:FolderID", "ait", true);
         string targetPath = string.Empty;

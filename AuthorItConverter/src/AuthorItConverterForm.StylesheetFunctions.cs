@@ -212,11 +212,9 @@ namespace AuthorItConverter
 				}
 			}
 
-			XPathNodeIterator output = CreateIterator(doc, "child::text() | child::node()", new string[][]{
+			return CreateIterator(doc, "child::text() | child::node()", new string[][]{
 				new string[] {"MadCap", MadCapURI}
 			});
-
-			return output;
 		}
 
 		public string ApplyVariable(string variable)

@@ -15,7 +15,6 @@ using System.Threading;
 using System.Windows.Forms;
 namespace AuthorItConverter
 {
-    using XPathAttributable = System.Collections.Generic.Dictionary<string, System.Xml.XPath.XPathNodeIterator>;
     public partial class AuthorItConverterForm : Form
     {
         /// <summary>

@@ -266,8 +266,7 @@ namespace AuthorItConverter
                 }
             }
             
-            string internalProjectFile = Internal("Project", "xslt");
-            Transform(internalProjectFile, AuthorItFile, outputFile, null, System.Xml.ConformanceLevel.Document);
+            Transform(Internal("Project", "xslt"), AuthorItFile, outputFile, null, System.Xml.ConformanceLevel.Document);
 
             // This waits for helper threads to finish. The 1000-attempt budget resets each time
             // the count drops, so a stage with no progress gets up to 1000 × 100 ms = 100 s before
@@ -538,8 +537,7 @@ namespace AuthorItConverter
                 // When several of the Print, Help and Web texts exist, the first one matched in
                 // document order is used as the keyword.
                 string[] keywords = Values(entry, "ait:PrintEntryText|ait:HelpEntryText|ait:WebEntryText", "ait", true);
-                string manifest = keywords.First();
-                var relation = Values((XmlNode)mAuthorItDoc, string.Format("/ait:AuthorIT/ait:Objects/ait:Index/ait:IndexNodes//ait:Node[ait:ChildNodes/ait:Node/@id = '{0}']/@id", id), "ait", true);
+                var relation = Values(mAuthorItDoc, string.Format("/ait:AuthorIT/ait:Objects/ait:Index/ait:IndexNodes//ait:Node[ait:ChildNodes/ait:Node/@id = '{0}']/@id", id), "ait", true);
                 // If the parent was already visited, the recursion stops at this entry's own text.
                 // This breaks cycles in the index tree instead of looping forever.
                 if (relation.Length > 0 && stack.Contains(relation.First()))
@@ -623,7 +621,7 @@ namespace AuthorItConverter
         /// </summary>
         private void SelectTargetLocID()
         {
-            string[] ids = Values((XmlNode)mAuthorItDoc, "//ait:LocID", "ait", true);
+            string[] ids = Values(mAuthorItDoc, "//ait:LocID", "ait", true);
             List<int> list = new List<int>();
             foreach (string id in ids)
             {
