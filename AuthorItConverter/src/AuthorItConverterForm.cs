@@ -57,10 +57,10 @@ namespace AuthorItConverter
         const string CSS_INITIAL = "initial";
         const string AIT_INITIAL = "(don't inherit)";
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto, SetLastError = true)]
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
         public static extern uint GetShortPathName(
-            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPTStr)] string lpszLongPath,
-            [System.Runtime.InteropServices.In, System.Runtime.InteropServices.Out, System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPTStr)] char[] lpszShortPath,
+            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] string lpszLongPath,
+            [System.Runtime.InteropServices.In, System.Runtime.InteropServices.Out] char[] lpszShortPath,
             int cchBuffer);
         
         protected string[] _ValidBulletTypes = new string[] { "0", "1", "2", "3", "4", "5", "6" };

@@ -43,11 +43,22 @@ namespace AuthorItConverter.Tests
         [Fact]
         public void ATopicThatCannotBeLoadedLeavesTheOthersChecked()
         {
-            // The page of a heading with an accent is not found again under its short name here.
-            string folder = converted.Run((export, ait) => export.Descendants(ait + "All").Single(a => a.Value == "Widget").Value = "Widgét", "/Hint /Verbosity Minimal").Folder;
-            string welcome = Path.Combine(folder, "Content", "Guide", "Basics", "Welcome.htm");
+            // The snippet's folder name holds an escaped hyphen ("%2D"): the document loader reads the path
+            // as a URL, looks for "Shared-Notes" and cannot load the snippet. The damaged pages are still
+            // reported, the one whose heading holds characters outside Latin-1 among them.
+            string folder = converted.Run((export, ait) =>
+            {
+                export.Descendants(ait + "Name").Single(n => n.Value == "Shared").Value = "Shared%2DNotes";
+                export.Descendants(ait + "All").Single(a => a.Value == "Getting Started").Value = "Getting Started – Schritt für Schritt";
+            }, "/Hint /Verbosity Minimal").Folder;
+            string basics = Path.Combine(folder, "Content", "Guide", "Basics");
+            string welcome = Path.Combine(basics, "Welcome.htm");
             File.WriteAllText(welcome, File.ReadAllText(welcome).Replace("First item", ""));
-            Assert.Equal(new[] { "[200] : Welcome.htm : DroppedText:1,ShiftedText:3" }, Validate(folder, Path.Combine(Path.GetDirectoryName(folder), "Guide.xml")));
+            string steps = Path.Combine(basics, "Getting Started – Schritt für Schritt.htm");
+            File.WriteAllText(steps, File.ReadAllText(steps).Replace("Plug it in.", "Plug it out."));
+            Assert.True(File.Exists(Path.Combine(folder, "Content", "Guide", "Shared%2DNotes", "Shared Note.flsnp")));
+            var report = Validate(folder, Path.Combine(Path.GetDirectoryName(folder), "Guide.xml")).OrderBy(l => l).ToArray();
+            Assert.Equal(new[] { "[200] : Welcome.htm : DroppedText:1,ShiftedText:3", "[201] : Getting Started – Schritt für Schritt.htm : DroppedText:1" }, report);
         }
 
         [Fact]
