@@ -6,7 +6,6 @@
  * Mono passes the strings as 16-bit (UTF-16) chars, as GetShortPathNameW takes them; the path is
  * turned into UTF-8 (with iconv) only to look for it on disk.
  */
-#include <errno.h>
 #include <iconv.h>
 #include <stdint.h>
 #include <stdlib.h>
